@@ -1,0 +1,43 @@
+using System;
+using Android.App;
+using Android.Content;
+
+namespace ZendaLia.Droid
+{
+    [BroadcastReceiver(Enabled = true, Exported = true)]
+    [IntentFilter(new string[] { "com.android.portservice.BARCODEPORT_WRITEDATA_ACTION", "com.android.serial.BARCODEPORT_RECEIVEDDATA_ACTION" }, Priority = 1000)]
+    public class ScanReceiverAlps : BroadcastReceiver
+    {
+        public MainActivity mActivity;
+        public ScanReceiverAlps() { }
+        public ScanReceiverAlps(MainActivity _mActivity)
+        {
+            mActivity = _mActivity;
+        }
+        public override void OnReceive(Context context, Intent intent)
+        {
+            if (mActivity != null)
+            {
+                string barcode = "";
+                if ("com.android.portservice.BARCODEPORT_WRITEDATA_ACTION".Equals(intent.Action))
+                {
+                    barcode = intent.GetStringExtra("DATA");
+                }
+                else if ("com.android.serial.BARCODEPORT_RECEIVEDDATA_ACTION".Equals(intent.Action))
+                {
+                    barcode = intent.GetStringExtra("DATA");
+                }
+                string type = "unknown";
+                barcode = GetString(barcode);
+                mActivity.SetScannResult(type, barcode);
+            }
+        }
+
+        static private string GetString(string sourceStr)
+        {
+            string strResult;
+            strResult = sourceStr.Replace('\x1d', '~').Replace('|', '~');
+            return strResult;
+        }
+    }
+}

@@ -1,0 +1,42 @@
+using Android.App;
+using Android.Content;
+
+namespace ZendaLia.Droid
+{
+    [BroadcastReceiver(Enabled = true, Exported = true)]
+    [IntentFilter(new string[] { "com.honeywell.sample.action.BARCODE_DATA" }, Priority = 1000)]
+    public class ScanReceiverHoneywell : BroadcastReceiver
+    {
+        public MainActivity mActivity;
+        public ScanReceiverHoneywell() { }
+        public ScanReceiverHoneywell(MainActivity _mActivity)
+        {
+            mActivity = _mActivity;
+        }
+
+
+        public override void OnReceive(Context context, Android.Content.Intent intent)
+        {
+            if (mActivity != null && "com.honeywell.sample.action.BARCODE_DATA".Equals(intent.Action))
+            {
+                string barcode = "";
+                string symbology = "";
+
+                barcode = intent.GetStringExtra("data");
+                symbology = intent.GetStringExtra("charset");
+
+                barcode = GetString(barcode);
+
+                mActivity.SetScannResult(symbology, barcode);
+            }
+        }
+
+        private static string GetString(string sourceStr)
+        {
+            string strResult;
+            strResult = sourceStr.Replace('\x1d', '~').Replace('|', '~');
+            return strResult;
+        }
+
+    }
+}

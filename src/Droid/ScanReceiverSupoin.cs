@@ -1,0 +1,43 @@
+using System;
+using Android.App;
+using Android.Content;
+
+namespace ZendaLia.Droid
+{
+    [BroadcastReceiver(Enabled = true, Exported = true)]
+    [IntentFilter(new string[] { "com.android.server.scannerservice.broadcast" }, Priority = 1000)]
+    public class ScanReceiverSupoin : BroadcastReceiver
+    {
+        public MainActivity mActivity;
+        public ScanReceiverSupoin() { }
+        public ScanReceiverSupoin(MainActivity _mActivity)
+        {
+            mActivity = _mActivity;
+        }
+        public override void OnReceive(Context context, Intent intent)
+        {
+            if (mActivity != null)
+            {
+                string barcode = "";
+                string type = "";
+                if ("com.android.server.scannerservice.broadcast".Equals(intent.Action))
+                {
+                    // 显示结果
+                    barcode = intent.GetStringExtra("scannerdata");
+                    type = intent.GetStringExtra("codetype");
+                }
+
+                barcode = GetString(barcode);
+
+                mActivity.SetScannResult(type, barcode);
+            }
+        }
+
+        static private string GetString(string sourceStr)
+        {
+            string strResult;
+            strResult = sourceStr.Replace('\x1d', '~').Replace('|', '~');
+            return strResult;
+        }
+    }
+}

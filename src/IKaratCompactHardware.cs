@@ -1,0 +1,8 @@
+namespace ZendaLia
+{
+    public interface IKaratCompactHardware
+    {
+        string GetDeviceID();
+        string GetPhoneNumber1();
+    }
+}

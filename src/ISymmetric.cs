@@ -1,0 +1,14 @@
+namespace ZendaLia
+{
+    public interface ISymmetric
+    {
+        int KeySizeBytes { get; set; }
+        int KeySizeBits { get; set; }
+        Data IntializationVector { get; set; }
+        Data Encrypt(Data source, Data dataKey);
+        Data Decrypt(Data encryptedData, Data key);
+        Data RandomKey();
+        string Crypto(string text);
+        string Decode(string cmd);
+    }
+}
