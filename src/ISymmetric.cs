@@ -1,5 +1,7 @@
 namespace ZendaLia
 {
+    public static partial class KaratCrypt
+    {
     public interface ISymmetric
     {
         int KeySizeBytes { get; set; }
@@ -10,5 +12,6 @@ namespace ZendaLia
         Data RandomKey();
         string Crypto(string text);
         string Decode(string cmd);
+    }
     }
 }

@@ -701,8 +701,6 @@ namespace ZendaLia
 
                             if (xrs.Name == "disconnectedFirms" && xrs.NodeType == XmlNodeType.Element)
                             {
-                                // initializes connected firms
-                                instance.connectedFirmsInMain = new Dictionary<string, FirmRequest>();
                                 if (xrs.ReadToDescendant("disconnectedFirm"))
                                 {
                                     do
@@ -969,7 +967,7 @@ namespace ZendaLia
                                 }
                             }
 
-                            // Unlike the initial load, connectedFirmsInMain is not reset here, so
+                            // As in the initial load, connectedFirmsInMain is not reset here, so
                             // the connected entries just read are kept.
                             if (xrs.Name == "disconnectedFirms" && xrs.NodeType == XmlNodeType.Element)
                             {
@@ -1770,7 +1768,7 @@ namespace ZendaLia
                             xw.WriteAttributeString("index", fci.Index.ToString());
                             // The written pattern has to stay identical to the TryParseExact
                             // pattern in both state readers.
-                            xw.WriteAttributeString("disTime", fci.DisconnectTime.ToString("dd.MM.yyyy HH:mm:ss"));
+                            xw.WriteAttributeString("disTime", fci.DisconnectTime.ToString("dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture));
                             xw.WriteEndElement();
                         }
                     }
