@@ -5,8 +5,6 @@ using Android.OS;
 using AndroidX.AppCompat.App;
 using Android.Views;
 using Android.Webkit;
-using ZendaLia.Droid.Keychain;
-using ZendaLia.Accounts;
 using AndroidX.AppCompat.Widget;
 using Android.Content;
 using Xamarin.Essentials;

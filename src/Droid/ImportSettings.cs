@@ -6,13 +6,11 @@ using Android.Content;
 using Android.OS;
 using Android.Provider;
 using Android.Views;
-using ZendaLia.Accounts;
 using System.Collections.Generic;
 using Android.Widget;
 using Android.Content.PM;
 using System.Net.Http;
 using Newtonsoft.Json.Linq;
-using ZendaLia.Droid.Keychain;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Xamarin.Essentials;
@@ -131,7 +129,7 @@ namespace ZendaLia.Droid
                                 firm_connection_item.HostAddressBackup = iNodeConfigServer.SelectSingleNode("hostB")?.InnerText; //hostB
                                 if (int.TryParse(iNodeConfigServer.SelectSingleNode("portB")?.InnerText, out port)) //portB
                                 {
-                                    firm_connection_item.HostPort = port;
+                                    firm_connection_item.HostPortBackup = port;
                                 }
                                 firmLicenceItem.FirmID = iNodeConfigServer.SelectSingleNode("firm")?.InnerText; //firm
                                 firm_connection_item.UserName = iNodeConfigServer.SelectSingleNode("usr")?.InnerText; //usr
