@@ -98,7 +98,7 @@ namespace ZendaLia.Droid
             JobInfo.Builder builder = new JobInfo.Builder(kJobId++, serviceComponent);
             builder.SetMinimumLatency(1);
             builder.SetOverrideDeadline(1);
-            builder.SetRequiredNetworkType(NetworkType.Any);
+            builder.SetRequiredNetworkType(Android.App.Job.NetworkType.Any);
         }
 
         public override void OnTaskRemoved(Intent rootIntent)
@@ -154,17 +154,17 @@ namespace ZendaLia.Droid
                         _serverID = intent.GetStringExtra(PARAM_IN_SERVERID).Split(';');
                     }
                     if (registerNotifications)
-                        notifRegisterReason = SBSSrv.Code.NotificationRegisterReason.ServerRestarted;
+                        notifRegisterReason = NotificationRegisterReason.ServerRestarted;
                     else if (!string.IsNullOrEmpty(tknmsg) && !newNotifyConnection)
-                        notifRegisterReason = SBSSrv.Code.NotificationRegisterReason.NewTokenGenerated;
+                        notifRegisterReason = NotificationRegisterReason.NewTokenGenerated;
                     else if (newNotifyConnection)
-                        notifRegisterReason = SBSSrv.Code.NotificationRegisterReason.NewNotificationConnection;
+                        notifRegisterReason = NotificationRegisterReason.NewNotificationConnection;
                     else if (wakeup)
-                        notifRegisterReason = SBSSrv.Code.NotificationRegisterReason.WakupStillAlive;
+                        notifRegisterReason = NotificationRegisterReason.WakupStillAlive;
                     else if (savingConfigurations)
-                        notifRegisterReason = SBSSrv.Code.NotificationRegisterReason.SaveConfiguration;
+                        notifRegisterReason = NotificationRegisterReason.SaveConfiguration;
                     else if (firstTimeRegister)
-                        notifRegisterReason = SBSSrv.Code.NotificationRegisterReason.FirstStartApplication;
+                        notifRegisterReason = NotificationRegisterReason.FirstStartApplication;
                     else
                         notifRegisterReason = NotificationRegisterReason.Unknown;
                     dLogger.WriteFile = true;

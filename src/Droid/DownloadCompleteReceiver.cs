@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using Android.Annotation;
 using Android.App;
-using Android.App.Admin;
 using Android.Content;
 using Android.Content.PM;
 using Android.Net;
@@ -13,7 +11,6 @@ using AndroidX.Core.Content;
 using Android.Preferences;
 using Java.IO;
 using Java.Lang;
-using Java.Util.Zip;
 using File = System.IO.File;
 using Object = Java.Lang.Object;
 

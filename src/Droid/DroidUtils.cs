@@ -22,12 +22,12 @@ using Android.Net.Wifi;
 using Android.Util;
 using Android.Widget;
 using System.Linq;
-using Android.Locations;
 using Android.Hardware.Display;
 using System.Diagnostics;
 using XamarinShortcutBadger;
 using System.Reflection;
 using Socket = System.Net.Sockets.Socket;
+using Activity = Android.App.Activity;
 
 namespace ZendaLia.Droid
 {
@@ -1063,7 +1063,7 @@ namespace ZendaLia.Droid
 
 			switch (viewStyle)
 			{
-				case NotificationViewStyle.Simple:
+				case NotificationViewStyle.Default:
 				default:
 					{
 						notificationBuilder.SetContentText(notItem.Content);

@@ -126,19 +126,19 @@ namespace ZendaLia.Droid
             // Tag carries the row position so the shared handlers can tell which row was tapped.
             // Both the button and its inner view carry it.
             btnEditText.Tag= position;
-            btnEditText.Click -= onBtnDelClicked;
-            btnEditText.Click += onBtnDelClicked;
+            btnEditText.Click -= onBtnEditClicked;
+            btnEditText.Click += onBtnEditClicked;
             btnEdit.Tag = position;
-            btnEdit.Click -= onBtnDelClicked;
-            btnEdit.Click += onBtnDelClicked;
+            btnEdit.Click -= onBtnEditClicked;
+            btnEdit.Click += onBtnEditClicked;
             View btnDel = view.FindViewById(Resource.Id.btnDel);
             View btnDelText = view.FindViewById(Resource.Id.imgBtnDel);
             btnDelText.Tag = position;
-            btnDelText.Click -= onBtnEditClicked;
-            btnDelText.Click += onBtnEditClicked;
+            btnDelText.Click -= onBtnDelClicked;
+            btnDelText.Click += onBtnDelClicked;
             btnDel.Tag = position;
-            btnDel.Click -= onBtnEditClicked;
-            btnDel.Click += onBtnEditClicked;
+            btnDel.Click -= onBtnDelClicked;
+            btnDel.Click += onBtnDelClicked;
             View btnKill = view.FindViewById(Resource.Id.btnKill);
             View btnKillText = view.FindViewById(Resource.Id.imgBtnKill);
             btnKillText.Tag = position;

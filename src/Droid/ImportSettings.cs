@@ -4,7 +4,6 @@ using System.IO;
 using Android.App;
 using Android.Content;
 using Android.OS;
-using Android.Provider;
 using Android.Views;
 using System.Collections.Generic;
 using Android.Widget;

@@ -11,7 +11,6 @@ namespace ZendaLia.Droid
     using Android.Net;
     using Android.Net.Http;
     using Android.OS;
-    using Android.Provider;
     using Android.Runtime;
     using Android.Security;
     using Android.Webkit;
