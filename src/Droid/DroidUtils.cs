@@ -273,7 +273,7 @@ namespace ZendaLia.Droid
 				{
 					socket = new Socket(adrFamily, SocketType.Stream, ProtocolType.Tcp);
 					//доказано, что иначе в Андроиде: первый запрос не проходит, вторая серия нормлаьно
-					socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontLinger, false);
+					socket.LingerState = new LingerOption(true, socket.LingerState.LingerTime);
 				}
 
 				socket.BeginConnect(host, port, new AsyncCallback(ConnectCallback), socket);
@@ -338,7 +338,7 @@ namespace ZendaLia.Droid
 
 				lock (lockObject)
 				{
-					connected = true;
+					connected = s.Connected;
 				}
 
 				connectDone.Set();

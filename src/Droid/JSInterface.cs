@@ -76,18 +76,12 @@ namespace ZendaLia.Droid
                         activity.RunOnUiThread(() => activity.StartActivityForResult(new Intent(activity, typeof(QrActivity)), MainActivity.SCAN_RESULT));
                         break;
                     case "scanner":
-                        ScannerDriverSettings driver;
-                        try
-                        {
-                            driver = JsonConvert.DeserializeObject<ScannerDriverSettings>(data);
-                        }
-                        catch (JsonException)
-                        {
-                            driver = new ScannerDriverSettings { DriveID = data };
-                        }
+                        string[] parts = (data ?? "").Split('|');
+                        int timeout;
+                        var driver = new ScannerDriverSettings { DriveID = parts[0], TimeoutCode = parts.Length > 1 && int.TryParse(parts[1], out timeout) ? timeout : 0 };
                         lock (view.lockObject)
                         {
-                            view.BarCodeScanners[driver.DriveID ?? ""] = driver;
+                            view.BarCodeScanners[driver.DriveID] = driver;
                         }
                         break;
                     case "passwordInvalid":

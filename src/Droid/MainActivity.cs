@@ -148,6 +148,7 @@ namespace ZendaLia.Droid
                     fci.FirstStartTime = DateTime.Now;
                 }
                 view.LoadUrl(url);
+                RefreshConnectionLists();
             }
             CurrentView = view;
             CurrentUrl = url;
@@ -193,6 +194,13 @@ namespace ZendaLia.Droid
                     dUtils.GetResponseFromHttpLogOf(logofUrl + appId, dLogger);
             });
             SendActiveFirms();
+            RefreshConnectionLists();
+        }
+
+        // The connection lists redraw their rows (status) on this broadcast.
+        void RefreshConnectionLists()
+        {
+            LocalBroadcastManager.GetInstance(this).SendBroadcast(new Intent("REFRESH_MESSAGES_COUNT"));
         }
 
         internal void OnPageLoaded(FirmConnectionItem fci)

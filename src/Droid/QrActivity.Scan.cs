@@ -69,6 +69,7 @@ namespace ZendaLia.Droid
             Finish();
         }
 
+        [Obsolete]
         public override void OnBackPressed()
         {
             if (!keyListener.OnKey(overlay, Keycode.Back, new KeyEvent(KeyEventActions.Down, Keycode.Back)))

@@ -1,7 +1,7 @@
 namespace ZendaLia.Droid
 {
     /// <summary>
-    /// A keyboard-wedge scanner the page registered with the "scanner" command.
+    /// A keyboard-wedge scanner the page registered with the "scanner" command ("id|timeout").
     /// </summary>
     public class ScannerDriverSettings
     {

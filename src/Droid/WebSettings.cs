@@ -176,6 +176,7 @@ namespace ZendaLia.Droid
         }
 
         // reached from the start without connections: once there are some, start again from the splash
+        [Obsolete]
         public override void OnBackPressed()
         {
             if (Intent.GetBooleanExtra("fromSplash", false) && SplashActivity.IsConfigured())

@@ -210,12 +210,18 @@ namespace ZendaLia.Droid
         public override bool OnOptionsItemSelected(IMenuItem item)
         {
             if (item.ItemId == global::Android.Resource.Id.Home)
-                OnBackPressed();
+                Leave();
             return base.OnOptionsItemSelected(item);
         }
 
-        // a new connection that was never saved leaves the list again
+        [Obsolete]
         public override void OnBackPressed()
+        {
+            Leave();
+        }
+
+        // a new connection that was never saved leaves the list again
+        void Leave()
         {
             if (isNew && !IsSettingsDone && fci != null)
             {
@@ -224,7 +230,7 @@ namespace ZendaLia.Droid
                     KaratCompactClient.Instance.FirmConnectionsList.Remove(fci);
                 }
             }
-            base.OnBackPressed();
+            Finish();
         }
     }
 }

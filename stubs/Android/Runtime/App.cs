@@ -176,18 +176,7 @@ namespace Android.App
     }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed partial class ApplicationAttribute : Attribute
-    {
-        public string Name { get; set; }
-        public string Label { get; set; }
-        public string Icon { get; set; }
-        public string Theme { get; set; }
-        public bool AllowBackup { get; set; }
-        public bool Debuggable { get; set; }
-        public bool LargeHeap { get; set; }
-        public bool UsesCleartextTraffic { get; set; }
-        public string NetworkSecurityConfig { get; set; }
-    }
+    public sealed partial class ApplicationAttribute : Attribute { }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed partial class ActivityAttribute : Attribute
@@ -195,43 +184,27 @@ namespace Android.App
         public string Name { get; set; }
         public string Label { get; set; }
         public string Icon { get; set; }
-        public string RoundIcon { get; set; }
-        public string Theme { get; set; }
         public bool MainLauncher { get; set; }
         public bool NoHistory { get; set; }
         public bool Exported { get; set; }
-        public bool Enabled { get; set; }
-        public bool ExcludeFromRecents { get; set; }
-        public bool AlwaysRetainTaskState { get; set; }
-        public bool ClearTaskOnLaunch { get; set; }
-        public string TaskAffinity { get; set; }
-        public string ParentActivity { get; set; }
         public LaunchMode LaunchMode { get; set; }
         public ConfigChanges ConfigurationChanges { get; set; }
-        public ScreenOrientation ScreenOrientation { get; set; }
-        public Android.Views.SoftInput WindowSoftInputMode { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed partial class ServiceAttribute : Attribute
     {
         public string Name { get; set; }
-        public string Label { get; set; }
         public bool Enabled { get; set; }
         public bool Exported { get; set; }
-        public string Permission { get; set; }
-        public string Process { get; set; }
-        public bool Stopwithtask { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed partial class BroadcastReceiverAttribute : Attribute
     {
         public string Name { get; set; }
-        public string Label { get; set; }
         public bool Enabled { get; set; }
         public bool Exported { get; set; }
-        public string Permission { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -242,24 +215,9 @@ namespace Android.App
         public string[] Categories { get; set; }
         public string DataScheme { get; set; }
         public string DataHost { get; set; }
-        public string DataPort { get; set; }
-        public string DataPath { get; set; }
         public string DataPathPattern { get; set; }
-        public string DataPathPrefix { get; set; }
         public string DataMimeType { get; set; }
         public int Priority { get; set; }
-        public string Label { get; set; }
-        public string Icon { get; set; }
-        public bool AutoVerify { get; set; }
-    }
-
-    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Assembly, AllowMultiple = true)]
-    public sealed partial class MetaDataAttribute : Attribute
-    {
-        public MetaDataAttribute(string name) { Name = name; }
-        public string Name { get; }
-        public string Value { get; set; }
-        public string Resource { get; set; }
     }
 }
 
@@ -267,30 +225,15 @@ namespace Android.Content.PM
 {
     public enum LaunchMode { Multiple = 0, SingleTop = 1, SingleTask = 2, SingleInstance = 3 }
     [Flags] public enum ConfigChanges { Mcc = 1, Mnc = 2, Locale = 4, Touchscreen = 8, Keyboard = 16, KeyboardHidden = 32, Navigation = 64, Orientation = 128, ScreenLayout = 256, UiMode = 512, ScreenSize = 1024, SmallestScreenSize = 2048, Density = 4096, LayoutDirection = 8192, FontScale = 1073741824 }
-    public enum ScreenOrientation { Unspecified = -1, Landscape = 0, Portrait = 1, User = 2, Behind = 3, Sensor = 4, Nosensor = 5, SensorLandscape = 6, SensorPortrait = 7, FullSensor = 10, Locked = 14 }
 }
 
 namespace Plugin.CurrentActivity
 {
-    public partial interface ICurrentActivity
-    {
-        Android.App.Activity Activity { get; set; }
-        Context AppContext { get; }
-        void Init(Android.App.Application application);
-        void Init(Android.App.Activity activity, Bundle bundle);
-    }
+    public partial interface ICurrentActivity { Android.App.Activity Activity { get; } }
 
     public static partial class CrossCurrentActivity
     {
         public static ICurrentActivity Current { get; } = new Impl();
-
-        sealed class Impl : ICurrentActivity
-        {
-            Android.App.Activity set;
-            public Android.App.Activity Activity { get => StandIn.Device.Current?.TopActivity ?? set; set => set = value; }
-            public Context AppContext => StandIn.Device.Current?.Application;
-            public void Init(Android.App.Application application) { }
-            public void Init(Android.App.Activity activity, Bundle bundle) => set = activity;
-        }
+        sealed class Impl : ICurrentActivity { public Android.App.Activity Activity => StandIn.Device.Current?.TopActivity; }
     }
 }

@@ -13,12 +13,12 @@ namespace Android.Content
     public enum ActivityFlags
     {
         GrantReadUriPermission = 1, GrantWriteUriPermission = 2, GrantPersistableUriPermission = 64, ClearTask = 32768,
-        NoAnimation = 65536, ReorderToFront = 131072, ExcludeFromRecents = 8388608, MultipleTask = 134217728,
+        NoAnimation = 65536, ReorderToFront = 131072,
         ClearTop = 67108864, NewTask = 268435456, SingleTop = 536870912, NoHistory = 1073741824,
     }
     [Flags] public enum ReceiverFlags { VisibleToInstantApps = 1, Exported = 2, NotExported = 4 }
-    [Flags] public enum Bind { None = 0, AutoCreate = 1, DebugUnbind = 2, NotForeground = 4, AboveClient = 8, Important = 64 }
-    public enum FileCreationMode { Private = 0, WorldReadable = 1, WorldWriteable = 2, Append = 32768, MultiProcess = 4 }
+    [Flags] public enum Bind { AutoCreate = 1 }
+    public enum FileCreationMode { Private = 0 }
     public enum TrimMemory { RunningModerate = 5, RunningLow = 10, RunningCritical = 15, UiHidden = 20, Background = 40, Moderate = 60, Complete = 80 }
 
     public partial interface IComponentCallbacks
@@ -74,6 +74,7 @@ namespace Android.Content
         protected virtual void AttachBaseContext(Context @base) => baseContext = @base;
         internal void Attach(Context @base) => AttachBaseContext(@base);
         public override Android.Content.Res.Resources Resources => baseContext != null ? baseContext.Resources : base.Resources;
+        public override void StartActivity(Intent intent) { if (baseContext != null) baseContext.StartActivity(intent); else base.StartActivity(intent); }
     }
 
     public abstract partial class BroadcastReceiver

@@ -240,16 +240,16 @@ namespace StandIn
             var mode = attr?.LaunchMode ?? LaunchMode.Multiple;
             var top = TopActivity;
             if ((f & ActivityFlags.ClearTask) != 0 && (f & ActivityFlags.NewTask) != 0)
-                foreach (var a in Activities) a.finishing = true;
+                foreach (var a in Activities) Drop(a);
             var old = Activities.LastOrDefault(a => a.GetType() == t && !a.IsFinishing);
             if (old != null)
             {
                 bool reuse = false;
                 if ((f & ActivityFlags.ClearTop) != 0 || mode == LaunchMode.SingleTask)
                 {
-                    foreach (var a in Activities.SkipWhile(a => a != old).Skip(1)) a.finishing = true;
+                    foreach (var a in Activities.SkipWhile(a => a != old).Skip(1)) Drop(a);
                     reuse = mode != LaunchMode.Multiple || (f & ActivityFlags.SingleTop) != 0;
-                    old.finishing = !reuse;
+                    if (!reuse) Drop(old);
                 }
                 else if ((f & ActivityFlags.ReorderToFront) != 0)
                 {
@@ -265,7 +265,7 @@ namespace StandIn
                     return;
                 }
             }
-            if (top != null && (top.noHistory || (top.Intent?.Flags & ActivityFlags.NoHistory) != 0)) top.finishing = true;
+            if (top != null && (top.noHistory || (top.Intent?.Flags & ActivityFlags.NoHistory) != 0)) Drop(top);
             foreach (var a in Activities.ToList()) if (a.stage == 3) a.Drive(2);
             var act = (Activity)New(t);
             act.Intent = intent;
@@ -306,6 +306,8 @@ namespace StandIn
             }
             foreach (var a in Activities.ToList()) if (a != top) a.Drive(a.IsFinishing ? 0 : 1);
         }
+
+        void Drop(Activity a) { a.finishing = true; Finished(a); }
 
         internal void Finished(Activity a)
         {

@@ -11,7 +11,7 @@ namespace Android.OS
         Base = 1, Kitkat = 19, KitkatWatch = 20, Lollipop = 21, LollipopMr1 = 22, M = 23, N = 24, NMr1 = 25, O = 26, OMr1 = 27,
         P = 28, Q = 29, R = 30, S = 31, SV2 = 32, Tiramisu = 33, UpsideDownCake = 34,
     }
-    public enum ThreadPriority { UrgentAudio = -19, Audio = -16, UrgentDisplay = -8, Display = -4, Foreground = -2, Default = 0, Background = 10, Lowest = 19 }
+    public enum ThreadPriority { Default = 0, Background = 10 }
 
     public partial interface IParcelable { }
     public partial interface IBinder { }

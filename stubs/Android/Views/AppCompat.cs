@@ -1,5 +1,4 @@
 // Stand-in for the Android platform: AndroidX AppCompat widgets and action bar, Material floating action button.
-using System;
 using Android.Content;
 using Android.Views;
 

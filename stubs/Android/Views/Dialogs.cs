@@ -24,7 +24,7 @@ namespace Android.App
     public partial class Dialog : IDialogInterface
     {
         internal readonly Dictionary<DialogButtonType, (string Text, EventHandler<DialogClickEventArgs> Handler)> Buttons = new();
-        internal readonly List<IDialogInterfaceOnDismissListener> DismissListeners = new();
+        IDialogInterfaceOnDismissListener dismissListener;
         Window window;
 
         public Dialog(Context context) { Context = context; }
@@ -37,7 +37,7 @@ namespace Android.App
         public int IconId { get; set; }
 
         public void SetCancelable(bool flag) => Cancelable = flag;
-        public void SetOnDismissListener(IDialogInterfaceOnDismissListener listener) { DismissListeners.Clear(); if (listener != null) DismissListeners.Add(listener); }
+        public void SetOnDismissListener(IDialogInterfaceOnDismissListener listener) => dismissListener = listener;
 
         public void SetContentView(View view)
         {
@@ -57,7 +57,7 @@ namespace Android.App
             if (!IsShowing) return;
             IsShowing = false;
             StandIn.Screen.RemoveDialog(this);
-            foreach (var l in DismissListeners.ToArray()) l.OnDismiss(this);
+            dismissListener?.OnDismiss(this);
         }
 
         // back on a cancelable dialog

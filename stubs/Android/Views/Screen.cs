@@ -55,9 +55,13 @@ namespace StandIn
         }
 
         // Views with this id name (the layout's @+id name or the Resource.Id field), in tree order, list rows included;
-        // a view without id also by its class name or its text.
-        public static List<View> Find(View root, string name) => Tree(root).Where(v => Name(v) is string id ? id == name
-            : (v.LayoutName ?? v.GetType().Name) == name || (v as TextView)?.Text == name).ToList();
+        // else a view by its text, or one without id by its class name.
+        public static List<View> Find(View root, string name)
+        {
+            var all = Tree(root).ToList();
+            var r = all.Where(v => Name(v) == name).ToList();
+            return r.Count > 0 ? r : all.Where(v => (v as TextView)?.Text == name || Name(v) == null && (v.LayoutName ?? v.GetType().Name) == name).ToList();
+        }
 
         static string Name(View v) => v.XmlId ?? AppResources.IdName(v.Id);
 

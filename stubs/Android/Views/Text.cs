@@ -28,7 +28,6 @@ namespace Android.Text
     {
         readonly string value;
         public SpannableStringBuilder(string text) { value = text ?? ""; }
-        public int Length() => value.Length;
         public override string ToString() => value;
     }
 
