@@ -356,6 +356,7 @@ namespace ZendaLia.Droid
                         {
                             if (!result.Value)
                             {
+                                KaratCompactClient.Instance.RepeatRegistration = true;
                                 if ((repeatRegistrationAtTime <= SystemClock.ElapsedRealtime() && repeatTimer == null))
                                 {
                                     repeatTimer = new System.Threading.Timer(o => { repeatTimer_Elapsed(); }, null, 0, repeatRegistrationPeriod);

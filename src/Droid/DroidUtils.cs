@@ -1160,11 +1160,11 @@ namespace ZendaLia.Droid
 			PendingIntent deletePendingIntent = null;
 			if ((int)Build.VERSION.SdkInt >= 31)
 			{
-				deletePendingIntent = PendingIntent.GetBroadcast(Context, 0, deleteNotClickIntent, PendingIntentFlags.Immutable);
+				deletePendingIntent = PendingIntent.GetBroadcast(Context, notItem.NotificationID, deleteNotClickIntent, PendingIntentFlags.Immutable);
 			}
 			else
 			{
-				deletePendingIntent = PendingIntent.GetBroadcast(Context, 0, deleteNotClickIntent, PendingIntentFlags.UpdateCurrent);
+				deletePendingIntent = PendingIntent.GetBroadcast(Context, notItem.NotificationID, deleteNotClickIntent, PendingIntentFlags.UpdateCurrent);
 			}
 
 			notificationBuilder.SetDeleteIntent(deletePendingIntent);

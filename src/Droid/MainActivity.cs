@@ -316,7 +316,7 @@ namespace ZendaLia.Droid
 
         /// <summary>
         /// Keys of a keyboard-wedge scanner go to the page as one code once the page has registered
-        /// a scanner driver; Enter or the driver's timeout ends the code.
+        /// a scanner driver; the driver's timeout ends the code (a trailing Enter is dropped).
         /// </summary>
         public override bool DispatchKeyEvent(KeyEvent e)
         {
@@ -327,12 +327,7 @@ namespace ZendaLia.Droid
                 return true;
             lock (view.lockObject)
             {
-                if (e.KeyCode == Keycode.Enter)
-                {
-                    if (view.CurrentCodeSeq.Count > 0)
-                        view.BarCodeTimer_Elapsed();
-                }
-                else if (e.UnicodeChar != 0)
+                if (e.KeyCode != Keycode.Enter && e.UnicodeChar != 0)
                 {
                     if (view.SelectedDriver == null)
                         view.SelectedDriver = view.BarCodeScanners.Values.First();

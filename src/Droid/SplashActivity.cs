@@ -89,7 +89,7 @@ namespace ZendaLia.Droid
         public static bool IsConfigured()
         {
             KaratCompactClient kcc = KaratCompactClient.Instance;
-            return !kcc.WebConfigNeeded && kcc.FirmConnectionsList != null && kcc.FirmConnectionsList.Count > 0;
+            return kcc.FirmConnectionsList != null && kcc.FirmConnectionsList.Count > 0;
         }
 
         private void Route()

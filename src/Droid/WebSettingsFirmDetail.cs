@@ -209,9 +209,10 @@ namespace ZendaLia.Droid
 
         public override bool OnOptionsItemSelected(IMenuItem item)
         {
-            if (item.ItemId == global::Android.Resource.Id.Home)
-                Leave();
-            return base.OnOptionsItemSelected(item);
+            if (item.ItemId != global::Android.Resource.Id.Home)
+                return base.OnOptionsItemSelected(item);
+            Leave();
+            return true;
         }
 
         [Obsolete]

@@ -222,7 +222,7 @@ namespace ZendaLia.Droid
                     isReceiverRegistered = true;
                 }
 
-                if (!url.StartsWith(urlWS))
+                if (!url.StartsWith(urlWS) && !url.Contains("://"))
                     url = urlWS + url;
 
                 if (System.Uri.TryCreate(url, UriKind.Absolute, out var uri) && (uri.Scheme == System.Uri.UriSchemeHttp || uri.Scheme == System.Uri.UriSchemeHttps))

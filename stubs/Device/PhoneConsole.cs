@@ -17,7 +17,7 @@ namespace StandIn
 {
     public sealed class PhoneConsole : IDisposable
     {
-        public const string Commands = "screen, tap ID [N], item N, type ID TEXT, dialog positive|negative|neutral|N, back, up, open PATH, "
+        public const string Commands = "screen, tap ID [N] (or a link of the page), item N, type ID TEXT, dialog positive|negative|neutral|N, back, up, open PATH, "
             + "broadcast ACTION k=v ..., js NAME METHOD ARG..., keys TEXT, camera TEXT, finger ok|fail|cancel, notification N [dismiss], wait MS, quit";
 
         public Device Device { get; }
@@ -117,6 +117,8 @@ namespace StandIn
                     if (a.Count < 2) throw new Oops("tap ID [N]");
                     OnMain(() =>
                     {
+                        // no view of that id: a link of that text on the page
+                        if (!Roots().Any(r => global::StandIn.Screen.Find(r, a[1]).Count > 0) && Roots().SelectMany(global::StandIn.Screen.Tree).OfType<WebView>().FirstOrDefault(w => w.IsShown) is WebView page && page.TapLink(a[1])) return;
                         var v = Pick(a[1], a.Count > 2 ? Int(a, 2, "N") : 0);
                         if (!v.IsShown) throw new Oops(a[1] + " is not shown");
                         if (!v.Enabled) throw new Oops(a[1] + " is disabled");

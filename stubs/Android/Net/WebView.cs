@@ -154,6 +154,7 @@ namespace Android.Webkit
         readonly Dictionary<string, Java.Lang.Object> jsObjects = new Dictionary<string, Java.Lang.Object>();
         volatile int gen;
         bool destroyed;
+        string shown;
 
         public WebView(Context context) : base(context) { }
 
@@ -239,6 +240,15 @@ namespace Android.Webkit
             D.Post(() => downloadListener?.OnDownloadStart(url, Settings.UserAgentString, contentDisposition, mimetype, contentLength));
         }
 
+        // The user taps a link of the page (by its text): it loads, or goes to the download listener when the server sends an attachment.
+        public bool TapLink(string text)
+        {
+            var m = Regex.Match(PageSource, @"<a\s[^>]*href=""([^""]*)""[^>]*>\s*" + Regex.Escape(text) + @"\s*</a>", RegexOptions.IgnoreCase);
+            if (!m.Success || Url == null) return false;
+            LoadUrl(new System.Uri(new System.Uri(Url), WebUtility.HtmlDecode(m.Groups[1].Value)).ToString());
+            return true;
+        }
+
         string Describe()
         {
             string text = PageText;
@@ -252,6 +262,7 @@ namespace Android.Webkit
             string body = null, finalUrl = url;
             SslError sslError = null;
             bool certAsked = false;
+            Action download = null;
             try
             {
                 var u = new System.Uri(url);
@@ -293,6 +304,13 @@ namespace Android.Webkit
                         {
                             using (var resp = http.Send(req))
                             {
+                                var h = resp.Content.Headers;
+                                if (h.ContentDisposition?.DispositionType == "attachment" && downloadListener != null)
+                                {
+                                    string cd = h.ContentDisposition.ToString(), mime = h.ContentType?.MediaType;
+                                    long len = h.ContentLength ?? -1;
+                                    download = () => downloadListener.OnDownloadStart(url, Settings.UserAgentString, cd, mime, len);
+                                }
                                 body = resp.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                                 finalUrl = resp.RequestMessage?.RequestUri?.ToString() ?? url;
                             }
@@ -335,6 +353,7 @@ namespace Android.Webkit
                     }));
                 });
             }
+            else if (download != null) D.Post(() => { if (g != gen) return; Url = OriginalUrl = shown ?? url; Progress = 100; download(); });
             else D.Post(() => Done(g, finalUrl, body));
         }
 
@@ -343,7 +362,7 @@ namespace Android.Webkit
         void Done(int g, string url, string body)
         {
             if (g != gen || destroyed) return;
-            Url = url;
+            Url = shown = url;
             PageSource = body ?? "";
             var t = Regex.Match(PageSource, @"<title[^>]*>(.*?)</title>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
             Title = t.Success ? WebUtility.HtmlDecode(t.Groups[1].Value).Trim() : url;

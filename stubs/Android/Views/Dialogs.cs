@@ -110,7 +110,8 @@ namespace StandIn
         public Context Context { get; }
 
         TBuilder Step(Action<TDialog> a) { steps.Add(a); return (TBuilder)this; }
-        TBuilder Button(DialogButtonType t, string text, EventHandler<DialogClickEventArgs> h) => Step(d => d.Buttons[t] = (text, h));
+        // as Android, a button with an empty caption is not shown
+        TBuilder Button(DialogButtonType t, string text, EventHandler<DialogClickEventArgs> h) => Step(d => { if (!string.IsNullOrEmpty(text)) d.Buttons[t] = (text, h); });
 
         public TBuilder SetTitle(string title) => Step(d => d.Title = title);
         public TBuilder SetMessage(string message) => Step(d => d.Message = message);
