@@ -44,8 +44,9 @@ var app = builder.Build();
 app.Run(state.Handle);
 Console.WriteLine("Karat server stand-in, serverID " + state.ServerId + ", firms " + string.Join(", ", state.Firms.Select(f => f.Key + "=" + f.Value)));
 if (cert != null) Console.WriteLine("self-signed certificate " + cert.Subject + " SHA256 " + cert.GetCertHashString(HashAlgorithmName.SHA256));
+app.Start();
 Console.WriteLine("listening on " + string.Join(" ", urls.Select(u => u.GetLeftPart(UriPartial.Authority))));
-app.Run();
+app.WaitForShutdown();
 return 0;
 
 static X509Certificate2 SelfSigned()
