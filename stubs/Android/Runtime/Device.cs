@@ -59,6 +59,8 @@ namespace StandIn
         // Creates the phone: the [Application] class, then the launcher activity.
         public static Device Boot(Assembly app, string dataDir)
         {
+            // the app parks pool threads in WaitOne while its dialogs are open: start new ones at once, as a phone's runtime does
+            ThreadPool.SetMinThreads(64, 64);
             var d = Current = new Device(app, dataDir);
             d.RunOnMain(() =>
             {
@@ -113,12 +115,13 @@ namespace StandIn
                 while (true)
                 {
                     long now = clock.ElapsedMilliseconds;
-                    bool idle = !running && workers == 0 && (queue.Count == 0 || queue[0].due > end);
+                    bool pooled = ThreadPool.PendingWorkItemCount > 0;
+                    bool idle = !running && workers == 0 && !pooled && (queue.Count == 0 || queue[0].due > end);
                     if (!idle) quietSince = -1;
                     else if (quietSince < 0) quietSince = now;
                     else if (now - quietSince >= 50 || now >= end) return true;
                     if (now >= end) return idle;
-                    Monitor.Wait(gate, (int)Math.Min(end - now, idle ? 50 - (now - quietSince) : int.MaxValue));
+                    Monitor.Wait(gate, (int)Math.Min(end - now, idle ? 50 - (now - quietSince) : pooled ? 10 : int.MaxValue));
                 }
         }
 
