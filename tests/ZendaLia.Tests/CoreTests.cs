@@ -18,7 +18,7 @@ namespace ZendaLia.Tests
  <connection index=""0"" description=""Main"" serverID=""srv-1"" https=""true"" host=""erp.example"" port=""443"" hostB=""erp2.example"" portB=""8443"" appName=""karat"" firmName=""ACME"" userName=""jdoe"" userPass=""secret1"" notify=""true"" asnet=""3.1.0.0"" appID=""app-7!app-8"">
   <firmList><firm name=""ACME"" logo="""" id=""F001"" /><firm name=""ACME Sub"" logo=""iVBO"" id=""F002"" /></firmList>
  </connection>
- <connection index=""1"" description=""Branch"" certsAlias=""bc"" https=""false"" host=""10.0.0.5"" port=""8080"" appName=""karat"" firmName=""BETA"" userName=""u2"" userPass=""crypted:"" isDefault=""true"" asnet="""">
+ <connection index=""1"" description=""Branch"" certsAlias=""bc"" https=""false"" host=""branch.example"" port=""8080"" appName=""karat"" firmName=""BETA"" userName=""u2"" userPass=""crypted:"" isDefault=""true"" asnet="""">
   <firmList><firm name=""BETA"" logo="""" id=""F100"" /></firmList>
  </connection>
  <certAlias alias=""bc"" pwd=""certpass""><![CDATA[MIIJqQ==]]></certAlias>
@@ -60,7 +60,7 @@ namespace ZendaLia.Tests
 			var k = Init(Config, State);
 			Assert.Empty(platform.Errors);
 			Assert.Equal("0|Main|True|erp.example:443|erp2.example:8443|karat|ACME|jdoe|secret1|False|True|3.1.0.0|app-7!app-8|ACME=F001/,ACME Sub=F002/iVBO\n"
-				+ "1|Branch|False|10.0.0.5:8080|:0|karat|BETA|u2||True|False|||BETA=F100/\nbc|certpass|MIIJqQ==", Describe(k));
+				+ "1|Branch|False|branch.example:8080|:0|karat|BETA|u2||True|False|||BETA=F100/\nbc|certpass|MIIJqQ==", Describe(k));
 			Assert.Equal(("Branch", "en-us", false, "HW-1", "+100"), (k.DefaultFirmConnection.Description, k.StrLocale, k.IsBeepOn, k.HardwareID, k.PhoneNumber1));
 			Assert.Equal(("tok", 0, NetworkType.WiFi, 3), (k.FcmToken, k.CurrentShowingPosition, k.NetType, k.NotificationsCount.Count));
 			Assert.Equal("F001", k.FirmConnectionsList[0].FirmID);
