@@ -132,7 +132,7 @@ namespace ZendaLia.Tests
         {
             int dead;
             using (var probe = new ServerHarness()) dead = probe.Port;
-            var server = new ServerHarness(options: "--firms F1=One");
+            using (var server = new ServerHarness(options: "--firms F1=One"))
             using (var phone = Configured(server))
             {
                 phone.Run("tap btnAdminList");
