@@ -92,19 +92,25 @@ namespace ZendaLia.Droid
             base.OnActivityResult(requestCode, resultCode, data);
             if (requestCode != PIN_REQUEST)
                 return;
-            if (resultCode == Result.Ok && data != null && data.GetStringExtra("verified") == "true")
-            {
-                lock (KaratCompactClient.SyncRoot)
-                {
-                    KaratCompactClient.Instance.UserPin = data.GetStringExtra("userpin");
-                    KaratCompactClient.Instance.SaveConfiguration();
-                }
+            if (StorePin(resultCode, data))
                 AuthenticationSuccessful();
-            }
             else
-            {
                 Finish();
+        }
+
+        /// <summary>
+        /// Stores the crypted PIN that PinCreate returned; false when it returned none.
+        /// </summary>
+        internal static bool StorePin(Result resultCode, Intent data)
+        {
+            if (resultCode != Result.Ok || data == null || data.GetStringExtra("verified") != "true")
+                return false;
+            lock (KaratCompactClient.SyncRoot)
+            {
+                KaratCompactClient.Instance.UserPin = data.GetStringExtra("userpin");
+                KaratCompactClient.Instance.SaveConfiguration();
             }
+            return true;
         }
     }
 }

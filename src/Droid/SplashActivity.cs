@@ -55,13 +55,8 @@ namespace ZendaLia.Droid
             base.OnActivityResult(requestCode, resultCode, data);
             if (requestCode != PIN_REQUEST)
                 return;
-            if (resultCode == Result.Ok && data != null && data.GetStringExtra("verified") == "true")
+            if (LoginActivity.StorePin(resultCode, data))
             {
-                lock (KaratCompactClient.SyncRoot)
-                {
-                    KaratCompactClient.Instance.UserPin = data.GetStringExtra("userpin");
-                    KaratCompactClient.Instance.SaveConfiguration();
-                }
                 routed = true;
                 StartActivity(new Intent(this, typeof(UserConnectionList)));
             }

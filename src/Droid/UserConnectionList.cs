@@ -135,14 +135,8 @@ namespace ZendaLia.Droid
         protected override void OnActivityResult(int requestCode, Result resultCode, Intent data)
         {
             base.OnActivityResult(requestCode, resultCode, data);
-            if (requestCode == PIN_REQUEST && resultCode == Result.Ok && data != null && data.GetStringExtra("verified") == "true")
-            {
-                lock (KaratCompactClient.SyncRoot)
-                {
-                    KaratCompactClient.Instance.UserPin = data.GetStringExtra("userpin");
-                    KaratCompactClient.Instance.SaveConfiguration();
-                }
-            }
+            if (requestCode == PIN_REQUEST)
+                LoginActivity.StorePin(resultCode, data);
         }
     }
 

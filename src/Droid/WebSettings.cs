@@ -159,19 +159,19 @@ namespace ZendaLia.Droid
                     if (done)
                         SaveSettings(this, false, false, false, true);
                     else
-                        ShowMessage(errorText);
+                        ShowMessage(this, errorText);
                 });
                 if (MyLoadTask.EventHandler != null)
                     MyLoadTask.EventHandler.Set();
             }, new ManualResetEvent(false)).Execute();
         }
 
-        void ShowMessage(string text)
+        internal static void ShowMessage(Context context, string text)
         {
-            AlertDialog.Builder dlg = new AlertDialog.Builder(this);
-            dlg.SetTitle(Resources.GetText(Resource.String.title_warning));
+            AlertDialog.Builder dlg = new AlertDialog.Builder(context);
+            dlg.SetTitle(context.Resources.GetText(Resource.String.title_warning));
             dlg.SetMessage(text);
-            dlg.SetPositiveButton(Resources.GetText(Resource.String.btn_sure_ok), (s, a) => { });
+            dlg.SetPositiveButton(context.Resources.GetText(Resource.String.btn_sure_ok), (s, a) => { });
             dlg.Create().Show();
         }
 

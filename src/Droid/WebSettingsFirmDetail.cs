@@ -102,7 +102,7 @@ namespace ZendaLia.Droid
         {
             if (string.IsNullOrWhiteSpace(description.Text))
             {
-                ShowMessage(Resources.GetText(Resource.String.error_empty_description));
+                WebSettings.ShowMessage(this, Resources.GetText(Resource.String.error_empty_description));
                 return;
             }
             // the connection keeps its values until the test has passed
@@ -134,7 +134,7 @@ namespace ZendaLia.Droid
                 }
                 else
                 {
-                    RunOnUiThread(() => ShowMessage(errorText));
+                    RunOnUiThread(() => WebSettings.ShowMessage(this, errorText));
                 }
                 if (MyLoadTask.EventHandler != null)
                     MyLoadTask.EventHandler.Set();
@@ -196,15 +196,6 @@ namespace ZendaLia.Droid
             serviceIntent.PutExtra(AppService.PARAM_IN_ISNEWNOTIFICATION, true);
             serviceIntent.PutExtra(AppService.PARAM_IN_SERVERID, fci.ServerID + "^" + fci.Description);
             WakefulIntentService.sendWakefulWork(this, serviceIntent);
-        }
-
-        void ShowMessage(string text)
-        {
-            AlertDialog.Builder dlg = new AlertDialog.Builder(this);
-            dlg.SetTitle(Resources.GetText(Resource.String.title_warning));
-            dlg.SetMessage(text);
-            dlg.SetPositiveButton(Resources.GetText(Resource.String.btn_sure_ok), (s, a) => { });
-            dlg.Create().Show();
         }
 
         public override bool OnOptionsItemSelected(IMenuItem item)
