@@ -1,11 +1,4 @@
-// URL shapes (base = GetUrlFromParts = scheme://host:port/appName, no trailing "/"; scheme "https" when IsHttps else
-// "http"; ":port" left out when port is 0; a "/path" in the host goes after the port; "/appName" left out when empty;
-// GetUrlFromPartsB the same from HostAddressBackup/HostPortBackup):
-//   connection test   GET  <base>/test                   e.g. https://127.0.0.1:5443/karat/test
-//   web app page      GET  <base>/ = GetUrlString()       e.g. https://127.0.0.1:5443/karat/
-//   notification reg. POST NotificUrl = <base>/notification
-//   still-alive       POST GetAliveUrlString() = <base>/stillalive
-//   log-off           GET  GetUrlString() + "logof/<appId>" = <base>/logof/<appId>
+// URL shape: <base> = scheme://host:port/appName (GetUrlFromParts), requests go to <base>/<request>; the README lists them.
 using System;
 using System.Collections.Generic;
 
@@ -89,11 +82,6 @@ namespace ZendaLia
 				errors.Add("Firm name is empty");
 			error = String.Join("\r\n", errors);
 			return errors.Count == 0;
-		}
-
-		public override string ToString()
-		{
-			return String.Format("{0}({1})", Description, Index);
 		}
 	}
 

@@ -18,7 +18,7 @@ namespace ZendaLia
 			return plain.Text;
 		}
 
-		// Counterpart for the configuration server (and tests): what DecryptStringFromBase64 reads.
+		// Counterpart of DecryptStringFromBase64.
 		public static string EncryptStringToBase64(ISymmetric symmetric, string text, string key, Encoding encoding)
 		{
 			return symmetric.Encrypt(new Data(text, encoding), new Data(key, encoding)).Base64;
@@ -65,15 +65,10 @@ namespace ZendaLia
 			get { return Convert.ToBase64String(bytes); }
 			set { bytes = Convert.FromBase64String(value ?? ""); }
 		}
-
-		public override string ToString()
-		{
-			return Text;
-		}
 	}
 
 	/// <summary>
-	/// Symmetric encryption (CBC, PKCS7) with the chosen provider. Key material of any length is
+	/// Symmetric encryption (DES, CBC, PKCS7). Key material of any length is
 	/// turned into a key of KeySizeBytes by SHA-256 (first bytes). Crypto/Decode use the app's own
 	/// fixed key and the fixed default IV, so equal texts give equal Base64 results.
 	/// </summary>
@@ -82,8 +77,6 @@ namespace ZendaLia
 		public enum Provider
 		{
 			DES,
-			TripleDES,
-			Rijndael,
 		}
 
 		const string AppKey = "ZendaLia/KaratClient:local-settings";
@@ -92,7 +85,7 @@ namespace ZendaLia
 
 		public Symmetric(Provider provider)
 		{
-			algorithm = provider == Provider.DES ? DES.Create() : provider == Provider.TripleDES ? (SymmetricAlgorithm)TripleDES.Create() : Aes.Create();
+			algorithm = DES.Create();
 			iv = new Data(KeyFrom(Encoding.UTF8.GetBytes("ZendaLia IV"), algorithm.BlockSize / 8));
 		}
 

@@ -15,7 +15,6 @@ namespace ZendaLia.Droid
         readonly MainActivity activity;
         readonly FirmConnectionItem firm;
         readonly bool saveAlias;
-        readonly Action afterAnswer;
 
         public CallBack(ClientCertRequest request, MainActivity activity, FirmConnectionItem firm, bool saveAlias, Action afterAnswer)
         {
@@ -23,7 +22,6 @@ namespace ZendaLia.Droid
             this.activity = activity;
             this.firm = firm;
             this.saveAlias = saveAlias;
-            this.afterAnswer = afterAnswer;
         }
 
         public void Alias(string alias)
@@ -53,10 +51,6 @@ namespace ZendaLia.Droid
                 {
                     new DroidLogger().WriteMessageTime("KeyChain certificate [{0}] failed: {1}", LogType.ERROR, alias, ex.ToString());
                     request.Cancel();
-                }
-                finally
-                {
-                    afterAnswer?.Invoke();
                 }
             });
         }

@@ -17,7 +17,6 @@ namespace ZendaLia.Droid
     public class QrActivity : Activity
     {
         public const string SCAN_RESULT = "scanResult";
-        public const string SCAN_FORMAT = "scanFormat";
         private MobileBarcodeScanner scanner;
         private View overlay;
         private clsKeyListner keyListener;
@@ -59,7 +58,6 @@ namespace ZendaLia.Droid
             if (result != null && !string.IsNullOrEmpty(result.Text))
             {
                 data.PutExtra(SCAN_RESULT, result.Text);
-                data.PutExtra(SCAN_FORMAT, result.BarcodeFormat.ToString());
                 SetResult(Result.Ok, data);
             }
             else

@@ -13,25 +13,17 @@ namespace ZendaLia.Droid
         public enum MessageResult
         {
             NONE = 0,
-            OK = 1,
-            CANCEL = 2,
-            ABORT = 3,
-            RETRY = 4,
-            IGNORE = 5,
-            YES = 6,
-            NO = 7
+            OK = 1
         }
 
         readonly Activity activity;
         readonly string okCaption;
-        readonly string cancelCaption;
         TaskCompletionSource<MessageResult> result;
 
         public Show_Dialog(Activity activity, string icon, string okCaption, string cancelCaption)
         {
             this.activity = activity;
             this.okCaption = okCaption;
-            this.cancelCaption = cancelCaption;
         }
 
         public Task<MessageResult> ShowDialog(string Title, string Message, bool SetCancelable, MessageResult PositiveButton, MessageResult NegativeButton, MessageResult NeutralButton, int RecordId = -1)
@@ -54,10 +46,8 @@ namespace ZendaLia.Droid
 
         string Caption(MessageResult button)
         {
-            if (button == MessageResult.OK || button == MessageResult.YES)
+            if (button == MessageResult.OK)
                 return okCaption;
-            if (button == MessageResult.CANCEL || button == MessageResult.NO)
-                return cancelCaption;
             return button.ToString();
         }
 

@@ -1,5 +1,5 @@
 // Stands in for the Karat server the app talks to (firm list test, web app page and sessions, notification
-// registration, still-alive, log-off, configuration server). Binds 127.0.0.1 only; see README-section.md.
+// registration, still-alive, log-off, configuration server). Binds 127.0.0.1 only; see README.md.
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;

@@ -8,7 +8,6 @@ namespace Android.Graphics
     {
         readonly int V;
         public Color(int argb) { V = argb; }
-        public static Color Transparent => new Color(0);
         public static Color LightGray => new Color(unchecked((int)0xFFD3D3D3));
         public static implicit operator int(Color c) => c.V;
 

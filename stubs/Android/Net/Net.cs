@@ -72,9 +72,6 @@ namespace Android.Net
     {
         internal NetworkInfo(ConnectivityType type) { Type = type; }
         public ConnectivityType Type { get; }
-        public string TypeName => Type == ConnectivityType.Wifi ? "WIFI" : "MOBILE";
-        public bool IsConnected => true;
-        public bool IsAvailable => true;
     }
 }
 
@@ -82,7 +79,6 @@ namespace Android.Net.Wifi
 {
     public partial class WifiManager : Java.Lang.Object
     {
-        public bool IsWifiEnabled => StandIn.Device.Current.WifiOn;
         public bool SetWifiEnabled(bool enabled) { StandIn.Device.Current.WifiOn = enabled; return true; }
     }
 }

@@ -41,7 +41,6 @@ namespace Android.Print
             readonly Action<bool> done;
             internal LayoutResultCallback(Action<bool> done) { this.done = done; }
             public virtual void OnLayoutFinished(PrintDocumentInfo info, bool changed) => done(true);
-            public virtual void OnLayoutFailed(string error) => done(false);
             public virtual void OnLayoutCancelled() => done(false);
         }
 
@@ -51,7 +50,6 @@ namespace Android.Print
             internal WriteResultCallback(Action<bool> done) { this.done = done; }
             public virtual void OnWriteFinished(PageRange[] pages) => done(true);
             public virtual void OnWriteFailed(string error) => done(false);
-            public virtual void OnWriteCancelled() => done(false);
         }
     }
 

@@ -90,18 +90,14 @@ namespace Android.Webkit
     public partial interface IWebResourceRequest : Android.Runtime.IJavaObject
     {
         Android.Net.Uri Url { get; }
-        string Method { get; }
         IDictionary<string, string> RequestHeaders { get; }
-        bool IsForMainFrame { get; }
     }
 
     sealed class WebResourceRequest : Java.Lang.Object, IWebResourceRequest
     {
         public WebResourceRequest(string url, IDictionary<string, string> headers) { Url = Android.Net.Uri.Parse(url); RequestHeaders = headers ?? new Dictionary<string, string>(); }
         public Android.Net.Uri Url { get; }
-        public string Method => "GET";
         public IDictionary<string, string> RequestHeaders { get; }
-        public bool IsForMainFrame => true;
     }
 
     public partial class WebResourceResponse : Java.Lang.Object
@@ -112,7 +108,7 @@ namespace Android.Webkit
         public Stream Data { get; }
     }
 
-    // The server asked for a client certificate: Proceed supplies one, Cancel goes on without (both remembered for host:port), Ignore goes on once.
+    // The server asked for a client certificate: Proceed supplies one, Cancel goes on without (both remembered for host:port).
     public partial class ClientCertRequest : Java.Lang.Object
     {
         readonly Action<X509Certificate2, bool> answer;
@@ -122,7 +118,6 @@ namespace Android.Webkit
         public int Port { get; }
         public virtual void Proceed(Java.Security.IPrivateKey privateKey, Java.Security.Cert.X509Certificate[] chain) { if (First()) answer(StandIn.NetKey.ClientCertificate(privateKey, chain), true); }
         public virtual void Cancel() { if (First()) answer(null, true); }
-        public virtual void Ignore() { if (First()) answer(null, false); }
         bool First() => System.Threading.Interlocked.Exchange(ref answered, 1) == 0;
     }
 
@@ -231,13 +226,6 @@ namespace Android.Webkit
                 catch (TargetInvocationException e) { D.AddLog("E/chromium: Uncaught exception in " + name + "." + method + ": " + e.InnerException); done.SetException(e.InnerException); }
             });
             return done.Task;
-        }
-
-        // A download started from the page (a link the server answers with a file): the download listener hears it.
-        public void DeviceDownload(string url, string mimetype = null, string contentDisposition = null, long contentLength = -1)
-        {
-            if (!url.Contains(":") && Url != null) url = new System.Uri(new System.Uri(Url), url).ToString();
-            D.Post(() => downloadListener?.OnDownloadStart(url, Settings.UserAgentString, contentDisposition, mimetype, contentLength));
         }
 
         // The user taps a link of the page (by its text): it loads, or goes to the download listener when the server sends an attachment.

@@ -20,7 +20,6 @@ namespace Android.Views
     public partial class View
     {
         public const int NoId = -1;
-        IOnClickListener clickListener;
         IOnKeyListener keyListener;
         ViewTreeObserver observer;
 
@@ -53,15 +52,13 @@ namespace Android.Views
         public string LayoutName { get; internal set; }
 
         public event EventHandler Click;
-        public bool HasClickHandler => Click != null || clickListener != null;
-        public void SetOnClickListener(IOnClickListener l) { clickListener = l; Clickable = true; }
+        public bool HasClickHandler => Click != null;
         public void SetOnKeyListener(IOnKeyListener l) => keyListener = l;
 
         public virtual bool PerformClick()
         {
             if (!Enabled || !HasClickHandler) return false;
             Click?.Invoke(this, EventArgs.Empty);
-            clickListener?.OnClick(this);
             return true;
         }
 
@@ -89,7 +86,6 @@ namespace Android.Views
         public void SetLayerType(LayerType layerType, Paint paint) => LayerType = layerType;
         public void GetWindowVisibleDisplayFrame(Rect outRect) => outRect.Set(0, 0, Width, Height);
 
-        public partial interface IOnClickListener { void OnClick(View v); }
         public partial interface IOnKeyListener { bool OnKey(View v, Keycode keyCode, KeyEvent e); }
     }
 
@@ -99,8 +95,6 @@ namespace Android.Views
 
         protected ViewGroup(Context context) : base(context) { }
 
-        public int ChildCount => children.Count;
-        public View GetChildAt(int index) => index >= 0 && index < children.Count ? children[index] : null;
         internal virtual IEnumerable<View> Children => children;
 
         public virtual void AddView(View child)
@@ -128,7 +122,6 @@ namespace Android.Views
         readonly List<IOnGlobalLayoutListener> listeners = new List<IOnGlobalLayoutListener>();
         public event EventHandler GlobalLayout;
         public void AddOnGlobalLayoutListener(IOnGlobalLayoutListener l) => listeners.Add(l);
-        public void RemoveOnGlobalLayoutListener(IOnGlobalLayoutListener l) => listeners.Remove(l);
         public void DispatchOnGlobalLayout()
         {
             GlobalLayout?.Invoke(this, EventArgs.Empty);
