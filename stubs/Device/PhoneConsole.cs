@@ -18,7 +18,7 @@ namespace StandIn
     public sealed class PhoneConsole : IDisposable
     {
         public const string Commands = "screen, tap ID [N] (or a link of the page), item N, type ID TEXT, dialog positive|negative|neutral|N, back, up, open PATH, "
-            + "broadcast ACTION k=v ..., js NAME METHOD ARG..., keys TEXT, camera TEXT, finger ok|fail|cancel, notification N [dismiss], wait MS, quit";
+            + "broadcast ACTION k=v ..., js NAME METHOD ARG..., keys TEXT, camera TEXT, finger ok|fail|cancel, notification N [dismiss], push k=v ..., return ok|cancel, wait MS, quit";
 
         public Device Device { get; }
         // How long a command may keep the phone busy before the screen is printed anyway.
@@ -216,6 +216,23 @@ namespace StandIn
                     bool dismiss = a.Count > 2 && a[2] == "dismiss", done = false;
                     OnMain(() => done = dismiss ? d.DismissNotification(nn) : d.OpenNotification(nn));
                     if (!done) throw new Oops("no notification " + nn);
+                    break;
+                case "push":
+                    // a data message from the server to the device's token; \r\n in a value are escapes
+                    var data = new Dictionary<string, string>();
+                    foreach (var kv in a.Skip(1))
+                    {
+                        int eq = kv.IndexOf('=');
+                        if (eq <= 0) throw new Oops("push k=v ...");
+                        data[kv.Substring(0, eq)] = Regex.Unescape(kv.Substring(eq + 1));
+                    }
+                    if (!d.Push(data)) throw new Oops("the app has no messaging service");
+                    break;
+                case "return":
+                    if (a.Count < 2 || a[1] != "ok" && a[1] != "cancel") throw new Oops("return ok|cancel");
+                    bool returned = false;
+                    OnMain(() => returned = d.AnswerOtherApp(null, a[1] == "ok" ? Result.Ok : Result.Canceled));
+                    if (!returned) throw new Oops("no other app was started for a result");
                     break;
                 case "wait":
                     Thread.Sleep(Int(a, 1, "milliseconds"));

@@ -54,7 +54,6 @@ namespace ZendaLia.Tests
 		static object Client(DeviceHarness p) => Asm(p, "ZendaLia").GetType("ZendaLia.KaratCompactClient").GetProperty("Instance").GetValue(null);
 		static object Prop(object o, string name) => o.GetType().GetProperty(name).GetValue(o);
 		static object Conn(DeviceHarness p, int i) => ((IList)Prop(Client(p), "FirmConnectionsList"))[i];
-		static void OnMain(DeviceHarness p, Action a) => p.Device.GetType().GetMethod("RunOnMain").Invoke(p.Device, new object[] { a });
 
 		// Starts AppService with these extras, as the screens, the token service or a push do.
 		static void Service(DeviceHarness p, params object[] extras)
@@ -96,11 +95,10 @@ namespace ZendaLia.Tests
 
 		// Each trigger the service reads registers with its reason; a wake-up or an activity message alone does not.
 		[Theory]
-		[InlineData(1, "register_notifications", true, "register_server", "SRV-T")]
 		[InlineData(2, "tokenmsg", "NEW-TOKEN")]
 		[InlineData(0, "newNotifyConnection", true, "register_server", "SRV-T^Main")]
 		[InlineData(5, "saveConfigurations", true)]
-		[InlineData(9, "register_wakeup", true)]
+		[InlineData(9, "push", "register_wakeup=true")]
 		[InlineData(9, "imsg", "Resumed;")]
 		public void EachTriggerRegistersWithItsReason(int reason, params object[] extras)
 		{
@@ -108,7 +106,8 @@ namespace ZendaLia.Tests
 			using var phone = Boot(srv);
 			Assert.True(Until(() => Registration(srv) != null), srv.Output);
 			Thread.Sleep(300);
-			Service(phone, extras);
+			if ((string)extras[0] == "push") phone.Run("push " + extras[1]);
+			else Service(phone, extras);
 			phone.Run("wait 1500");
 			Assert.Equal(reason == 9 ? 1 : 2, Count(srv.Output, "POST /karat/notification"));
 			Assert.Equal(reason, (int)Registration(srv)["Reason"]);
@@ -155,7 +154,30 @@ namespace ZendaLia.Tests
 			Assert.Empty(State(srv)["sessions"]);
 		}
 
-		// A push in each view style shows a notification; opening one starts its firm's page or the settings;
+		// A notification push shows and is counted on its connection's row and the launcher badge, and opens that
+		// connection's page; a server-restart push re-registers the connections of its server id, one naming a server
+		// id that no connection has (mistake) registers nothing.
+		[Fact]
+		public void PushesShowCountAndRegister()
+		{
+			using var srv = Server();
+			using var phone = Boot(srv);
+			Assert.True(Until(() => Registration(srv) != null), srv.Output);
+			phone.Run("dialog positive");
+			var s = phone.Run("push NotificationID=7 Header=Hello Content=\"Invoice 12\" FirmIndex=0 FirmID=F1");
+			Assert.Matches("notification 0: \"Firm One [0-9. :]+\" Invoice 12", s);
+			Assert.Contains("userItemCount \"1\"", s);
+			Assert.Contains("badge: 1", s);
+			Assert.Contains("page http://127.0.0.1:" + srv.Port + "/karat/", phone.Run("notification 0"));
+			phone.Run("push register_notifications=true register_server=NOSUCH");
+			phone.Run("wait 1000");
+			Assert.Equal(1, Count(srv.Output, "POST /karat/notification"));
+			phone.Run("push register_notifications=true register_server=SRV-T");
+			Assert.True(Until(() => Count(srv.Output, "POST /karat/notification") == 2), srv.Output);
+			Assert.Equal(1, (int)Registration(srv)["Reason"]);
+		}
+
+		// A push in each view style shows a notification; opening one starts the settings;
 		// swiping one away writes that notification to the notification log.
 		[Fact]
 		public void NotificationsShowOpenAndLogTheirDismissal()
@@ -163,31 +185,17 @@ namespace ZendaLia.Tests
 			using var srv = Server();
 			using var phone = Boot(srv);
 			phone.Run("dialog positive");
-			var core = Asm(phone, "ZendaLia");
-			var utils = Activator.CreateInstance(Asm(phone, "ZendaLia.Droid").GetType("ZendaLia.Droid.DroidUtils"), Ctx(phone));
-			object Item(int id, int style, string header, string content, int action = 2, int firm = -1, string firmId = null)
-			{
-				var n = Activator.CreateInstance(core.GetType("ZendaLia.NotificationItem"));
-				void Set(string k, object v) => n.GetType().GetProperty(k).SetValue(n, v);
-				Set("NotificationID", id); Set("Header", header); Set("Content", content); Set("FirmIndex", firm); Set("FirmID", firmId);
-				Set("ViewStyle", Enum.ToObject(core.GetType("ZendaLia.NotificationViewStyle"), style));
-				Set("ActionType", Enum.ToObject(core.GetType("ZendaLia.NotificationActionType"), action));
-				return n;
-			}
-			foreach (var n in new[] { Item(1, 0, "Plain", "hello", firm: 0, firmId: "F1"), Item(2, 1, "Long", "a long text"),
-				Item(3, 2, "Pic", "not base64!"), Item(4, 3, "Box", "l1\r\nl2\r\nl3\r\nl4\r\nl5", action: 1) })
-				OnMain(phone, () => utils.GetType().GetMethod("RunNotification").Invoke(utils, new[] { n }));
+			phone.Run("push NotificationID=2 ViewStyle=BigTextStyle Header=Long Content=\"a long text\"");
+			phone.Run("push NotificationID=3 ViewStyle=BigPictureStyle Header=Pic Content=\"not base64!\"");
+			phone.Run("push NotificationID=4 ViewStyle=InboxStyle ActionType=ShowSettings Header=Box Content=l1\\r\\nl2\\r\\nl3\\r\\nl4\\r\\nl5");
 			var s = phone.Screen();
-			Assert.Matches("notification 0: \"Firm One [0-9. :]+\" hello", s);
 			Assert.Contains("a long text (Long)", s);
 			Assert.Contains("| picture (Pic)", s);
 			Assert.Contains("l1 | l2 / l3 (+2 more)", s);
-			phone.Run("notification 2 dismiss");
+			phone.Run("notification 1 dismiss");
 			Assert.True(Until(() => File.Exists(Path.Combine(phone.DataDir, "files", "ZendaLiaNotifications.log"))));
 			Assert.Contains("with title [Pic ", File.ReadAllText(Path.Combine(phone.DataDir, "files", "ZendaLiaNotifications.log")));
-			Assert.StartsWith("[WebSettings]", phone.Run("notification 2"));
-			phone.Run("back");
-			Assert.Contains("page http://127.0.0.1:" + srv.Port + "/karat/", phone.Run("notification 0"));
+			Assert.StartsWith("[WebSettings]", phone.Run("notification 1"));
 		}
 	}
 }

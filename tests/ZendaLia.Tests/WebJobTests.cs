@@ -218,7 +218,6 @@ namespace ZendaLia.Tests
 		[Theory]
 		[InlineData("send", "Karat/data.txt", "act=android.intent.action.SEND typ=text/plain", "android.intent.extra.STREAM=content://")]
 		[InlineData("sendByEmail", "data.txt", "act=android.intent.action.SEND typ=text/plain pkg=com.android.email", "android.intent.extra.STREAM=content://")]
-		[InlineData("edit", "note.txt", "act=android.intent.action.EDIT dat=content://", "typ=text/plain")]
 		public void DownloadHandsTheFileToOtherApps(string command, string file, string intent, string content)
 		{
 			using (var srv = Http())
@@ -230,6 +229,25 @@ namespace ZendaLia.Tests
 				Assert.Contains(intent, s);
 				Assert.Contains(content, s);
 				Assert.True(File.Exists(Downloaded(file)));
+			}
+		}
+
+		// The editor returns the file: unchanged (checksum) the page hears nothing, changed it hears "fileEdited".
+		[Fact]
+		public void EditedFileComesBackToThePage()
+		{
+			using (var srv = Http())
+			{
+				Boot(("Web", srv));
+				Open(0);
+				Do("js OSWrapper runCommandOnWrapper edit files/note.txt");
+				Assert.Contains("act=android.intent.action.EDIT dat=content://", Wait("other app:"));
+				Assert.DoesNotContain("fileEdited", Do("return ok"));
+				Do("js OSWrapper runCommandOnWrapper edit files/note.txt");
+				Wait("other app:");
+				File.AppendAllText(Downloaded("note.txt"), "changed");
+				Do("return ok");
+				Wait("script: runCommandOnJs(\"fileEdited\", \"note.txt\");");
 			}
 		}
 

@@ -329,13 +329,17 @@ namespace StandIn
             Create(n, i, new Bundle());
         }
 
-        // An app outside this one answers an intent started for a result (edit, chooser ...).
-        public void AnswerOtherApp(Intent intent, Result code, Intent data = null) => Post(() =>
+        // An app outside this one answers an intent started for a result (edit, chooser ...): that intent or (null) the
+        // last one still waiting; false when it does not wait. Call it on the main thread.
+        public bool AnswerOtherApp(Intent intent, Result code, Intent data = null)
         {
-            if (!otherApps.Remove(intent, out var x) || x.caller.IsDestroyed) return;
+            lock (OtherAppIntents) intent ??= OtherAppIntents.LastOrDefault(otherApps.ContainsKey);
+            if (intent == null || !otherApps.Remove(intent, out var x)) return false;
+            if (x.caller.IsDestroyed) return true;
             x.caller.results.Add((x.request, code, data));
             Settle();
-        });
+            return true;
+        }
 
         // ---- services ----
         readonly Dictionary<Type, Service> services = new Dictionary<Type, Service>();

@@ -57,6 +57,15 @@ namespace StandIn
             return true;
         }
 
+        // Firebase delivers a data message to the app's messaging service (MESSAGING_EVENT), off the main thread.
+        public bool Push(IDictionary<string, string> data)
+        {
+            var t = Resolve(new Android.Content.Intent("com.google.firebase.MESSAGING_EVENT"), typeof(Firebase.Messaging.FirebaseMessagingService));
+            if (t == null) return false;
+            Post(() => { var s = (Firebase.Messaging.FirebaseMessagingService)GetService(t); RunWorker(() => s.OnMessageReceived(new Firebase.Messaging.RemoteMessage(data))); });
+            return true;
+        }
+
         // The user answers the biometric prompt: "ok" (recognised), "fail" (not recognised) or "cancel".
         public bool AnswerBiometric(string answer) => Biometric != null && Biometric.Answer(answer);
 

@@ -101,6 +101,22 @@ namespace Firebase
     }
 }
 
+namespace Firebase.Messaging
+{
+    // The app's messaging service: Firebase creates it and hands it each data message sent to the device's token.
+    public abstract partial class FirebaseMessagingService : Android.App.Service
+    {
+        public override Android.OS.IBinder OnBind(Intent intent) => null;
+        public virtual void OnMessageReceived(RemoteMessage message) { }
+    }
+
+    public sealed partial class RemoteMessage : Java.Lang.Object
+    {
+        internal RemoteMessage(IDictionary<string, string> data) { Data = data; }
+        public IDictionary<string, string> Data { get; }
+    }
+}
+
 namespace Firebase.Iid
 {
     // One random token per device (kept in its data folder) until DeleteInstanceId.
