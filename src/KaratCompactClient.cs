@@ -172,7 +172,9 @@ namespace ZendaLia
                                 }
                                 if (xr.MoveToAttribute("configadminpass"))
 								{
-									instance.defaultConfigFirmAdminPass = xr.Value;
+									// SaveConfiguration writes it as "crypted:" + PlatformSymmetric.Crypto;
+									// a value without the prefix is taken as plain text.
+									instance.defaultConfigFirmAdminPass = xr.Value.StartsWith("crypted:", StringComparison.Ordinal) ? instance.PlatformSymmetric.Decode(xr.Value.Remove(0, 8)) : xr.Value;
 								}
 								if (xr.MoveToAttribute("userPinLength"))
 								{
@@ -662,7 +664,7 @@ namespace ZendaLia
                                                     // nrif.password is still null when the entry had no
                                                     // "p" attribute. The writer omits "p" for an empty
                                                     // password.
-                                                    if (nrif.password.StartsWith("crypted:", StringComparison.Ordinal))
+                                                    if (nrif.password != null && nrif.password.StartsWith("crypted:", StringComparison.Ordinal))
                                                     {
                                                         String pwd = nrif.password.Remove(0, 8);
                                                         nrif.password = instance.PlatformSymmetric.Decode(pwd);
@@ -931,7 +933,7 @@ namespace ZendaLia
                                                 string crPass = NotificationRequestItemFirm.CryptingPassByServerVersion(firmci.UserPass, instance.PlatformSymmetric, firmci.ASNETServerVersion);
                                                 if (String.IsNullOrEmpty(crPass) || crPass == "crypted:")
                                                 {
-                                                    if (nrif.password.StartsWith("crypted:", StringComparison.Ordinal))
+                                                    if (nrif.password != null && nrif.password.StartsWith("crypted:", StringComparison.Ordinal))
                                                     {
                                                         String pwd = nrif.password.Remove(0, 8);
                                                         nrif.password = instance.PlatformSymmetric.Decode(pwd);
@@ -1114,9 +1116,11 @@ namespace ZendaLia
 				xw.WriteAttributeString("configprotocol", instance.defaultConfigFirmProtocol);
 				xw.WriteAttributeString("configurl", instance.defaultConfigFirmUrl);
 				xw.WriteAttributeString("configport", instance.defaultConfigFirmPort.ToString());
+				xw.WriteAttributeString("configappname", instance.defaultConfigFirmAppName);
+				xw.WriteAttributeString("configoauth", instance.defaultConfigFirmOauth.ToString());
 				xw.WriteAttributeString("userPin", instance.userPin);
 				xw.WriteAttributeString("useUserPin", instance.bUseUserPinFromServer.ToString());
-				xw.WriteAttributeString("configadminpass", instance.defaultConfigFirmAdminPass);
+				xw.WriteAttributeString("configadminpass", "crypted:" + PlatformSymmetric.Crypto(instance.defaultConfigFirmAdminPass));
 				xw.WriteAttributeString("userPinLength", instance.userPinLengthServer.ToString());
 				xw.WriteAttributeString("preferFingerPrint", instance.preferFingerPrintAuthentication.ToString());
                 xw.WriteAttributeString("allowImplementMode", instance.bAllowImplementMode.ToString());
@@ -1539,8 +1543,7 @@ namespace ZendaLia
 
 		/// <summary>
 		/// Builds the configuration as an XML string without a declaration. Unlike the file written
-		/// by SaveConfiguration, it includes fcmtoken, configappname and configoauth and leaves out
-		/// appID on each connection.
+		/// by SaveConfiguration, it includes fcmtoken and leaves out appID on each connection.
 		/// </summary>
 		public string GetConfigurationXmlString()
 		{

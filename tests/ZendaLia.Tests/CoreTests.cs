@@ -87,10 +87,12 @@ namespace ZendaLia.Tests
 			var k = Init(Config);
 			k.FirmConnectionsList[1].UserPass = "p@ss";
 			k.KaratKeyChain["c2"] = new KaratCertificate { Alias = "c2", Pass = "cp2", CertContent = "QUJD" };
+			(k.DefaultConfigFirmAdminPass, k.DefaultConfigFirmAppName, k.DefaultConfigFirmOauth) = ("adm1", "erp", true);
 			k.SaveConfiguration();
 			string xml = File.ReadAllText(ConfigPath);
 			Assert.DoesNotContain("secret1", xml);
 			Assert.DoesNotContain("cp2", xml);
+			Assert.DoesNotContain("adm1", xml);
 			Assert.Contains("pwd=\"crypted:" + Sym.Crypto("cp2") + "\"", xml);
 			string before = Describe(k);
 			var r = Init();
@@ -98,6 +100,7 @@ namespace ZendaLia.Tests
 			Assert.Equal(before, Describe(r));
 			Assert.Contains("|p@ss|", before);
 			Assert.Equal(("Branch", "1234", "cfg.example", 443), (r.DefaultFirmConnection.Description, r.UserPin, r.DefaultConfigFirmUrl, r.DefaultConfigFirmPort));
+			Assert.Equal(("adm1", "erp", true), (r.DefaultConfigFirmAdminPass, r.DefaultConfigFirmAppName, r.DefaultConfigFirmOauth));
 		}
 
 		[Fact]
@@ -198,13 +201,17 @@ namespace ZendaLia.Tests
 			Assert.Equal(crypted ? "pw" : "", Sym.Decode(crypted ? r.Substring(8) : r));
 		}
 
+		// A server below the crypting version, and no password: the entry is written without "p".
 		[Fact]
 		public void ConnectedFirmsSurviveARestart()
 		{
-			var k = Init(Config);
+			var k = Init(Config.Replace("3.1.0.0", "2.9"));
 			k.ConnectedFirmsInMain["Main"] = new FirmRequest { NotificationRequest = new NotificationRequestItemFirm(), AliveRequest = new AliveRequestItemFirm { applicationID = "app-8" } };
 			k.SaveCurrentState();
 			Assert.Equal("app-8", Init().ConnectedFirmsInMain["Main"].AliveRequest.applicationID);
+			KaratCompactClient.KaratCompactClientReadStateOnly();
+			Assert.Equal("app-8", KaratCompactClient.Instance.ConnectedFirmsInMain["Main"].AliveRequest.applicationID);
+			Assert.Empty(platform.Errors);
 		}
 
 		[Theory]
