@@ -118,9 +118,8 @@ namespace ZendaLia.Droid
             
             if (!String.IsNullOrEmpty(udontShowAgainKey))
             {
-                // This replaces the help layout with the checkbox. When a key is given, the help
-                // texts are not shown.
-                bldr.SetView(dontShowAgain);
+                // The checkbox goes below the help texts.
+                ((ViewGroup)customView.FindViewById(Resource.Id.helpButton).Parent).AddView(dontShowAgain);
 
             }
 

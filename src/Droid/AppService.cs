@@ -25,7 +25,7 @@ using Thread = System.Threading.Thread;
 
 namespace ZendaLia.Droid
 {
-    [Service(Exported = true, Enabled = true)]
+    [Service(Exported = false, Enabled = true)]
     public class AppService : WakefulIntentService
     {
         #region Additional input and output params
@@ -62,7 +62,7 @@ namespace ZendaLia.Droid
         public const int MessageSchedullerObj = 2;
 
         ComponentName serviceComponent;
-        Handler handler;
+        Handler handler = new Handler();
         public int kJobId;
 
         static PowerManager.WakeLock sWakeLock;
@@ -587,7 +587,10 @@ namespace ZendaLia.Droid
                                     //if there was new login to firm
                                     resetAlarm(this);
                                 }
-                                KaratCompactClient.Instance.ConnectedFirmsInMain[firmDescription] = tmpRequest;
+                                lock (KaratCompactClient.SyncRoot)
+                                {
+                                    KaratCompactClient.Instance.ConnectedFirmsInMain[firmDescription] = tmpRequest;
+                                }
                             }
                         }
                     }
@@ -622,6 +625,12 @@ namespace ZendaLia.Droid
                 catch (Exception ex)
                 {
                     new DroidLogger().WriteMessageTime("Alarm.OnReceive Exception:" + ex.ToString(), LogType.ERROR);
+                }
+                finally
+                {
+                    // sendWakefulWork holds its own lock until the service has done the work
+                    if (wakeLock.IsHeld)
+                        wakeLock.Release();
                 }
             }
         }
@@ -715,6 +724,8 @@ namespace ZendaLia.Droid
                 }
 
                 triggerAtTime = (SystemClock.ElapsedRealtime() + (livePeriod * 1000));
+                if (Alarm != null)
+                    Alarm.Dispose();
                 Alarm = new System.Threading.Timer(o => { Alarm_Elapsed(context); },
                     null, livePeriod * 1000, livePeriod * 1000);
             }
@@ -1311,7 +1322,7 @@ namespace ZendaLia.Droid
                         FirmRequest tmpRQ = new FirmRequest();
                         if (KaratCompactClient.Instance.ConnectedFirmsInMain != null)
                         {
-                            KaratCompactClient.Instance.ConnectedFirmsInMain.TryGetValue(frm.Description, out tmpRQ);
+                            KaratCompactClient.Instance.ConnectedFirmsInMain.TryGetValue(fInfo.Description, out tmpRQ);
                         }
 
                         if (tmpRQ != null)
@@ -1458,7 +1469,7 @@ namespace ZendaLia.Droid
                                     {
                                         var aliveFItem =
                                             KaratCompactClient.Instance.FirmConnectionsList.Where(
-                                                f => string.Equals(f.ApplicationID, aliveFirm.appId))
+                                                f => f.ApplicationID.Split('!').Contains(aliveFirm.appId))
                                                 .FirstOrDefault();
                                         if (aliveFItem != null)
                                         {

@@ -35,7 +35,7 @@ namespace ZendaLia.Droid
         public static bool IsSend = false;
 		public static bool IsForEdit = false;
         public static bool IsSendByEmail = false;
-        private static int repeatCount;
+        public static int repeatCount;
 
 		public CustomDownloadListener(Context context, MainActivity main)
 		{
@@ -43,7 +43,7 @@ namespace ZendaLia.Droid
 			WebMainActivity = main;
 		}
 
-        bool isReceiverRegistered = false;
+        static bool isReceiverRegistered = false;
 
 		public async void OnDownloadStart(string url, string userAgent, string contentDisposition, string mimetype, long contentLength)
 		{
@@ -145,7 +145,15 @@ namespace ZendaLia.Droid
                         }
                     }
                     
-                    path = await this.DownloadFile(new System.Uri(url), path);
+                    try
+                    {
+                        path = await this.DownloadFile(new System.Uri(url), path);
+                    }
+                    catch (Exception exc)
+                    {
+                        DroidLogger dLog = new DroidLogger();
+                        dLog.WriteMessageTime(exc.ToString(), LogType.ERROR);
+                    }
 				}
             }
         private async Task<string> DownloadFile(System.Uri fileUri, string downloadFilePath)

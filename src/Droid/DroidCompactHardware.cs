@@ -1,4 +1,6 @@
 using Android.Accounts;
+using Android.Content;
+using Android.Preferences;
 using Android.OS;
 using System;
 using System.Linq;
@@ -19,9 +21,16 @@ namespace ZendaLia.Droid
 
         public string GetDeviceID()
         {
-            // Each call returns a new random GUID, so the value differs between calls and between
-            // launches.
-            return Guid.NewGuid().ToString();
+            // A random GUID made on the first call and kept in the preferences, so the value stays
+            // the same between calls and between launches.
+            ISharedPreferences prefs = PreferenceManager.GetDefaultSharedPreferences(mainCotext);
+            string deviceID = prefs.GetString("device_id", null);
+            if (string.IsNullOrEmpty(deviceID))
+            {
+                deviceID = Guid.NewGuid().ToString();
+                prefs.Edit().PutString("device_id", deviceID).Commit();
+            }
+            return deviceID;
         }
         public string GetPhoneNumber1()
         {

@@ -160,12 +160,12 @@ namespace ZendaLia.Droid
 
 			if (newWidth == 0 && newHeight != 0)
 			{
-				newHeight = newHeight * (int)metrics.ScaledDensity;
+				newHeight = (int)(newHeight * metrics.ScaledDensity);
 				newWidth = (width * newHeight) / height;
 			}
 			else if (newHeight == 0 && newWidth != 0)
 			{
-				newWidth = newWidth * (int)metrics.ScaledDensity;
+				newWidth = (int)(newWidth * metrics.ScaledDensity);
 				newHeight = (height * newWidth) / width;
 			}
 			else if (newWidth == 0 && newHeight == 0)
@@ -338,6 +338,9 @@ namespace ZendaLia.Droid
 
 				lock (lockObject)
 				{
+					// a callback of an earlier attempt, whose wait is over
+					if (s != socket)
+						return;
 					connected = s.Connected;
 				}
 
@@ -978,7 +981,6 @@ namespace ZendaLia.Droid
 				channel = new NotificationChannel(Context.GetString(Resource.String.default_notification_channel_id), "karat_notify_channel", NotificationImportance.High);
 				channel.EnableVibration(true);
 
-				notificationManager.CreateNotificationChannel(channel);
 				notificationBuilder = new NotificationCompat.Builder(Context, Context.GetString(Resource.String.default_notification_channel_id));
 				
 				channel.EnableLights(true);
@@ -989,6 +991,7 @@ namespace ZendaLia.Droid
 				.Build();
 
 				channel.SetSound(alarmSound, audioAttributes);
+				notificationManager.CreateNotificationChannel(channel);
 
 			}
 			else
@@ -1160,7 +1163,7 @@ namespace ZendaLia.Droid
 			PendingIntent deletePendingIntent = null;
 			if ((int)Build.VERSION.SdkInt >= 31)
 			{
-				deletePendingIntent = PendingIntent.GetBroadcast(Context, notItem.NotificationID, deleteNotClickIntent, PendingIntentFlags.Immutable);
+				deletePendingIntent = PendingIntent.GetBroadcast(Context, notItem.NotificationID, deleteNotClickIntent, PendingIntentFlags.Immutable | PendingIntentFlags.UpdateCurrent);
 			}
 			else
 			{

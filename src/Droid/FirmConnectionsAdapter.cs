@@ -77,6 +77,10 @@ namespace ZendaLia.Droid
               
 
             }
+            else
+            {
+                view.FindViewById<ImageView>(Resource.Id.firmconnectionListImageView).SetImageResource(Resource.Drawable.firmlogo);
+            }
         
       
 

@@ -135,7 +135,7 @@ namespace ZendaLia.Droid
                                 firm_connection_item.IsDefault = iNodeConfigServer.SelectSingleNode("defa")?.InnerText == "1"; //defa
                                 firm_connection_item.DoNotify = iNodeConfigServer.SelectSingleNode("notify")?.InnerText == "1"; //notify
                                 firm_connection_item.LoginDialog = iNodeConfigServer.SelectSingleNode("show_login")?.InnerText == "1"; //show_login
-                                firm_connection_item.FirmName = iNodeConfigServer.SelectSingleNode("firm_name")?.InnerText; //firm_name
+                                firm_connection_item.FirmName = iNodeConfigServer.SelectSingleNode("firm_name")?.InnerText ?? ""; //firm_name
                                 firmLicenceItem.FirmName = firm_connection_item.FirmName;
                                 firmLicenceItem.FirmLogo = iNodeConfigServer.SelectSingleNode("logo")?.InnerText; //logo
                                 firm_connection_item.ServerID = iNodeConfigServer.SelectSingleNode("guid")?.InnerText; //guid

@@ -34,7 +34,7 @@ namespace ZendaLia.Droid
         static private string GetString(string sourceStr)
         {
             string strResult;
-            strResult = sourceStr.Replace('\x1d', '~').Replace('|', '~');
+            strResult = (sourceStr ?? "").Replace('\x1d', '~').Replace('|', '~');
             return strResult;
         }
     }

@@ -152,7 +152,7 @@ namespace ZendaLia.Droid
             printJob = printManager.Print(jobName, wrapper, attributes.Build());
         }
 
-        bool isReceiverRegistered = false;
+        static bool isReceiverRegistered = false;
         public async void DownloadUrl(string url)
         {            
             string urlWS = WebViewActivity.CurrentUrl;
@@ -268,6 +268,7 @@ namespace ZendaLia.Droid
                         editor.PutString(CustomDownloadListener.strPref_Download_PATH, path);
                         editor.Commit();
                         // Запускаем таймер для получения статуса загрузки
+                        CustomDownloadListener.repeatCount = 0;
                         CustomDownloadListener.GetStatusTimer = new System.Threading.Timer((o) =>
                         {
                             CustomDownloadListener.CheckDwnloadStatus();

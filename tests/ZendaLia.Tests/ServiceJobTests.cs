@@ -91,6 +91,7 @@ namespace ZendaLia.Tests
 			service.GetField("repeatRegistrationAtTime", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 1L);
 			service.GetMethod("Alarm_Elapsed").Invoke(null, new[] { Ctx(phone) });
 			Assert.True(Until(() => File.ReadAllText(Path.Combine(phone.DataDir, "files", "ZendaLia.log")).Contains("updateNotificationRegistration started params = servers:[^Down]")));
+			Assert.True(Until(() => (int)phone.Device.GetType().GetField("WakeLocksHeld").GetValue(phone.Device) == 0));
 		}
 
 		// Each trigger the service reads registers with its reason; a wake-up or an activity message alone does not.
@@ -114,16 +115,19 @@ namespace ZendaLia.Tests
 		}
 
 		// A page is open: the alive request goes out and its answer reaches the page; an app id the server does not
-		// know (mistake) is terminated and cleared; a token the server no longer has is refreshed and registered again.
+		// know (mistake), after a known one, is terminated and cleared; a token the server no longer has is refreshed
+		// and registered again, each connection of the server with its own row.
 		[Fact]
 		public void StillAliveReachesThePageAndRefreshesTheToken()
 		{
 			using var srv = Server();
-			using var phone = Boot(srv);
+			using var phone = Boot(srv, more: $@"
+ <connection index=""1"" description=""Other"" https=""false"" host=""127.0.0.1"" port=""{srv.Port}"" appName=""karat"" firmName=""Two"" userName=""u2"" notify=""true""><firmList><firm name=""Two"" logo="""" id=""F2"" /></firmList></connection>");
 			Assert.True(Until(() => Registration(srv) != null), srv.Output);
 			phone.Run("dialog positive");
 			phone.Run("item 0");
 			var id = System.Text.RegularExpressions.Regex.Match(phone.WaitFor("AppId: "), @"AppId: (\w+)").Groups[1].Value;
+			phone.Run("js OSWrapper runCommandOnWrapper appId " + id);
 			phone.Run("js OSWrapper runCommandOnWrapper appId nosuch");
 			Assert.True(Until(() => (string)Prop(Conn(phone, 0), "ApplicationID") == ""), phone.Screen());
 			phone.Run("js OSWrapper runCommandOnWrapper appId " + id);
@@ -133,6 +137,7 @@ namespace ZendaLia.Tests
 			// the status timer asks the page for its firms again within seconds; the next alive answer asks for a new token
 			Assert.True(Until(() => (int)Registration(srv)["Reason"] == 2, 15000), srv.Output);
 			Assert.NotEqual("stale", (string)Registration(srv)["Token"]);
+			Assert.Equal(new[] { "0/F1", "1/F2" }, ((JObject)Registration(srv)["Firms"]).Properties().Select(x => x.Name).OrderBy(x => x));
 			Assert.True(Count(srv.Output, "POST /karat/stillalive") >= 3);
 		}
 
@@ -178,7 +183,7 @@ namespace ZendaLia.Tests
 		}
 
 		// A push in each view style shows a notification; opening one starts the settings;
-		// swiping one away writes that notification to the notification log.
+		// swiping one away, after a push with its id replaced it, writes the shown one to the notification log.
 		[Fact]
 		public void NotificationsShowOpenAndLogTheirDismissal()
 		{
@@ -192,9 +197,10 @@ namespace ZendaLia.Tests
 			Assert.Contains("a long text (Long)", s);
 			Assert.Contains("| picture (Pic)", s);
 			Assert.Contains("l1 | l2 / l3 (+2 more)", s);
+			Assert.Contains("notification 1: \"Again", phone.Run("push NotificationID=3 Header=Again Content=again"));
 			phone.Run("notification 1 dismiss");
 			Assert.True(Until(() => File.Exists(Path.Combine(phone.DataDir, "files", "ZendaLiaNotifications.log"))));
-			Assert.Contains("with title [Pic ", File.ReadAllText(Path.Combine(phone.DataDir, "files", "ZendaLiaNotifications.log")));
+			Assert.Contains("with title [Again ", File.ReadAllText(Path.Combine(phone.DataDir, "files", "ZendaLiaNotifications.log")));
 			Assert.StartsWith("[WebSettings]", phone.Run("notification 1"));
 		}
 	}

@@ -299,7 +299,7 @@ namespace ZendaLia.Tests
 		public void HardwareIdentity()
 		{
 			var hw = new DroidCompactHardware(phone.Device.TopActivity);
-			Assert.NotEqual(hw.GetDeviceID(), hw.GetDeviceID());
+			Assert.Equal(hw.GetDeviceID(), new DroidCompactHardware(phone.Device.TopActivity).GetDeviceID());
 			Assert.Equal("|Google Pixel 7", hw.GetPhoneNumber1());
 			var acc = new Android.Accounts.Account("jane@example.com", "com.Google");
 			phone.Device.Accounts.Add(new Android.Accounts.Account("other", "com.example"));

@@ -203,6 +203,12 @@ namespace ZendaLia.Tests
 				Do("tap report.pdf");
 				for (int i = 0; i < 50 && !File.Exists(Downloaded("report.pdf")); i++) Thread.Sleep(100);
 				Assert.StartsWith("report.pdf: a file from the Karat server", File.ReadAllText(Downloaded("report.pdf")));
+				// the file cannot be written (a folder of that name): the app goes on
+				File.Delete(Downloaded("report.pdf"));
+				Directory.CreateDirectory(Downloaded("report.pdf"));
+				Do("tap report.pdf");
+				Do("wait 1000");
+				Assert.DoesNotContain("E/AndroidRuntime", File.ReadAllText(Path.Combine(dir, "logcat.txt")));
 				Assert.Contains("dialog \"Download failed\": Invalid download address [ht tp://bad] [negative: OK]", Do("js OSWrapper runCommandOnWrapper download \"ht tp://bad\""));
 				Do("dialog negative");
 				Do("js OSWrapper runCommandOnWrapper download files/data.txt");
