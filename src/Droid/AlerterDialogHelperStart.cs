@@ -95,7 +95,7 @@ namespace ZendaLia.Droid
                 };
             }
 
-            var customView = ((LayoutInflater)context.GetSystemService("layout_inflater")).Inflate(Resource.Layout.AlertDialogLayout, null);
+            var customView = ((LayoutInflater)context.GetSystemService(Context.LayoutInflaterService)).Inflate(Resource.Layout.AlertDialogLayout, null);
 
             AlertDialog.Builder bldr = new AlertDialog.Builder(context);
             bldr.SetView(customView);

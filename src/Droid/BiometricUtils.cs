@@ -10,7 +10,7 @@ namespace ZendaLia.Droid
         /// </summary>
         public static Boolean isBiometricPromptEnabled()
         {
-            return (int)Android.OS.Build.VERSION.SdkInt >= 28;
+            return Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.P;
         }
 
         /// <summary>
@@ -18,7 +18,7 @@ namespace ZendaLia.Droid
         /// </summary>
         public static Boolean isSdkVersionSupported()
         {
-            return (int)Android.OS.Build.VERSION.SdkInt >= 23;
+            return Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.M;
         }
 
         /// <summary>

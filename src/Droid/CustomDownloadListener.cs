@@ -105,8 +105,8 @@ namespace ZendaLia.Droid
 
 					if (!isReceiverRegistered)
 					{
-						if ((int)Build.VERSION.SdkInt >= 34)
-							Android.App.Application.Context.RegisterReceiver(rc, filter, ActivityFlags.GrantWriteUriPermission);
+						if (Build.VERSION.SdkInt >= BuildVersionCodes.UpsideDownCake)
+							Android.App.Application.Context.RegisterReceiver(rc, filter, ReceiverFlags.Exported);
 						else
 							Android.App.Application.Context.RegisterReceiver(rc, filter);
 						isReceiverRegistered = true;

@@ -881,7 +881,7 @@ namespace ZendaLia.Droid
 
 		public bool IsBadgeCounterSupported()
 		{
-			if (string.Equals(Android.OS.Build.Manufacturer, "Samsung", StringComparison.OrdinalIgnoreCase) && (int)Build.VERSION.SdkInt >= 26)
+			if (string.Equals(Android.OS.Build.Manufacturer, "Samsung", StringComparison.OrdinalIgnoreCase) && Build.VERSION.SdkInt >= BuildVersionCodes.O)
 			{
 				return false;
 			}
@@ -951,8 +951,8 @@ namespace ZendaLia.Droid
 					intent.PutExtra("NotifyFirmIndex", notItem.FirmIndex.ToString());
 					intent.PutExtra("NotifyMiniApp", notItem.MiniAppID);
 
-					intent.SetAction("android.intent.action.MAIN");
-					intent.AddCategory("android.intent.category.LAUNCHER");
+					intent.SetAction(Intent.ActionMain);
+					intent.AddCategory(Intent.CategoryLauncher);
 					intent.SetFlags(ActivityFlags.SingleTop);
 					pendingIntentId++;
 				}
@@ -961,7 +961,7 @@ namespace ZendaLia.Droid
 			PendingIntent pendingIntent = null;
 			if (intent != null)
 			{
-				if ((int)Build.VERSION.SdkInt >= 31)
+				if (Build.VERSION.SdkInt >= BuildVersionCodes.S)
 				{
 					pendingIntent = PendingIntent.GetActivity(Context, pendingIntentId, intent, PendingIntentFlags.Immutable);
 				}
@@ -976,7 +976,7 @@ namespace ZendaLia.Droid
 
 			NotificationCompat.Builder notificationBuilder = null;
 			NotificationChannel channel = null;
-			if ((int)Build.VERSION.SdkInt >= 26)
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
 			{
 				channel = new NotificationChannel(Context.GetString(Resource.String.default_notification_channel_id), "karat_notify_channel", NotificationImportance.High);
 				channel.EnableVibration(true);
@@ -1005,7 +1005,7 @@ namespace ZendaLia.Droid
 				notificationBuilder.SetContentIntent(pendingIntent);
 			}
 
-			if ((int)Build.VERSION.SdkInt >= 28)
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.P)
 			{
 				notificationBuilder.SetSmallIcon(Resource.Mipmap.icon_noti_k);
 			}
@@ -1056,7 +1056,7 @@ namespace ZendaLia.Droid
 
 			contentTitle = contentTitle + " " + DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss");
 
-			if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.Lollipop)
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
 			{
 				notificationBuilder.SetCategory("email");
 				notificationBuilder.SetVisibility(NotificationCompat.VisibilityPublic);
@@ -1093,7 +1093,7 @@ namespace ZendaLia.Droid
 							}
 							else
 							{
-								if ((int)Build.VERSION.SdkInt >= 28)
+								if (Build.VERSION.SdkInt >= BuildVersionCodes.P)
 								{
 									bigPictureStyle.BigPicture(BitmapFactory.DecodeResource(Context.Resources, Resource.Mipmap.icon_noti_k));
 								}
@@ -1105,7 +1105,7 @@ namespace ZendaLia.Droid
 						}
 						else
 						{
-							if ((int)Build.VERSION.SdkInt >= 28)
+							if (Build.VERSION.SdkInt >= BuildVersionCodes.P)
 							{
 								bigPictureStyle.BigPicture(BitmapFactory.DecodeResource(Context.Resources, Resource.Mipmap.icon_noti_k));
 							}
@@ -1161,7 +1161,7 @@ namespace ZendaLia.Droid
 			deleteNotClickIntent.PutExtra("notificationCreatedDT", DateTime.Now.ToString());
 
 			PendingIntent deletePendingIntent = null;
-			if ((int)Build.VERSION.SdkInt >= 31)
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.S)
 			{
 				deletePendingIntent = PendingIntent.GetBroadcast(Context, notItem.NotificationID, deleteNotClickIntent, PendingIntentFlags.Immutable | PendingIntentFlags.UpdateCurrent);
 			}
@@ -1176,7 +1176,7 @@ namespace ZendaLia.Droid
 			global::Android.App.Notification notification = notificationBuilder.Build();
 			notification.Flags = NotificationFlags.AutoCancel;
 
-			if ((int)Build.VERSION.SdkInt < 26)
+			if (Build.VERSION.SdkInt < BuildVersionCodes.O)
 			{
 				notification.Defaults |= NotificationDefaults.Vibrate;
 			}

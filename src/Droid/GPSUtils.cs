@@ -16,7 +16,7 @@ namespace ZendaLia.Droid
         /// </summary>
         public static Double ToRadian(this Double value)
         {
-            return 0.017453292519943295 * value;
+            return Math.PI / 180 * value;
         }
 
         /// <summary>

@@ -47,7 +47,7 @@ namespace ZendaLia.Droid
             webView = FindViewById<WebView>(Resource.Id.helpWeb);
             webView.Settings.SetRenderPriority(WebSettings.RenderPriority.High);
             // Use hardware acceleration
-            if ((int)Build.VERSION.SdkInt >= 19)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Kitkat)
                 webView.SetLayerType(LayerType.Hardware, null);
             else
                 webView.SetLayerType(LayerType.Software, null);

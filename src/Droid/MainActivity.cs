@@ -87,7 +87,7 @@ namespace ZendaLia.Droid
             IntentFilter filter = new IntentFilter(actions[0]);
             foreach (string action in actions.Skip(1))
                 filter.AddAction(action);
-            if ((int)Build.VERSION.SdkInt >= 33)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Tiramisu)
                 RegisterReceiver(receiver, filter, ReceiverFlags.Exported);
             else
                 RegisterReceiver(receiver, filter);

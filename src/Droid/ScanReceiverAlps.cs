@@ -5,7 +5,7 @@ using Android.Content;
 namespace ZendaLia.Droid
 {
     [BroadcastReceiver(Enabled = true, Exported = true)]
-    [IntentFilter(new string[] { "com.android.portservice.BARCODEPORT_WRITEDATA_ACTION", "com.android.serial.BARCODEPORT_RECEIVEDDATA_ACTION" }, Priority = 1000)]
+    [IntentFilter(new string[] { ScanConstAlps.BARCODEPORT_WRITEDATA_ACTION, ScanConstAlps.BARCODEPORT_RECEIVEDDATA_ACTION }, Priority = 1000)]
     public class ScanReceiverAlps : BroadcastReceiver
     {
         public MainActivity mActivity;
@@ -19,13 +19,13 @@ namespace ZendaLia.Droid
             if (mActivity != null)
             {
                 string barcode = "";
-                if ("com.android.portservice.BARCODEPORT_WRITEDATA_ACTION".Equals(intent.Action))
+                if (ScanConstAlps.BARCODEPORT_WRITEDATA_ACTION.Equals(intent.Action))
                 {
-                    barcode = intent.GetStringExtra("DATA");
+                    barcode = intent.GetStringExtra(ScanConstAlps.BARCODEPORT_WRITEDATA_EXTRA_DATA);
                 }
-                else if ("com.android.serial.BARCODEPORT_RECEIVEDDATA_ACTION".Equals(intent.Action))
+                else if (ScanConstAlps.BARCODEPORT_RECEIVEDDATA_ACTION.Equals(intent.Action))
                 {
-                    barcode = intent.GetStringExtra("DATA");
+                    barcode = intent.GetStringExtra(ScanConstAlps.BARCODEPORT_RECEIVEDDATA_EXTRA_DATA);
                 }
                 string type = "unknown";
                 barcode = GetString(barcode);

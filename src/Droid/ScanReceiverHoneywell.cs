@@ -4,7 +4,7 @@ using Android.Content;
 namespace ZendaLia.Droid
 {
     [BroadcastReceiver(Enabled = true, Exported = true)]
-    [IntentFilter(new string[] { "com.honeywell.sample.action.BARCODE_DATA" }, Priority = 1000)]
+    [IntentFilter(new string[] { ScanConstHoney.ACTION_BARCODE_DATA }, Priority = 1000)]
     public class ScanReceiverHoneywell : BroadcastReceiver
     {
         public MainActivity mActivity;
@@ -17,13 +17,13 @@ namespace ZendaLia.Droid
 
         public override void OnReceive(Context context, Android.Content.Intent intent)
         {
-            if (mActivity != null && "com.honeywell.sample.action.BARCODE_DATA".Equals(intent.Action))
+            if (mActivity != null && ScanConstHoney.ACTION_BARCODE_DATA.Equals(intent.Action))
             {
                 string barcode = "";
                 string symbology = "";
 
-                barcode = intent.GetStringExtra("data");
-                symbology = intent.GetStringExtra("charset");
+                barcode = intent.GetStringExtra(ScanConstHoney.EXTRA_EVENT_DECODE_RESULT);
+                symbology = intent.GetStringExtra(ScanConstHoney.EXTRA_EVENT_SYMBOL_NAME);
 
                 barcode = GetString(barcode);
 

@@ -5,7 +5,7 @@ using Android.Content;
 namespace ZendaLia.Droid
 {
     [BroadcastReceiver(Enabled = true, Exported = true)]
-    [IntentFilter(new string[] { "device.scanner.EVENT", "device.common.USERMSG" }, Priority = 1000)]
+    [IntentFilter(new string[] { ScanConstPM.INTENT_EVENT, ScanConstPM.INTENT_USERMSG }, Priority = 1000)]
     public class ScanReceiverPointMob : BroadcastReceiver
     {
         public MainActivity mActivity;
@@ -20,17 +20,17 @@ namespace ZendaLia.Droid
             {
                 return;
             }
-            if (!"device.common.USERMSG".Equals(intent.Action) && "device.scanner.EVENT".Equals(intent.Action))
+            if (!ScanConstPM.INTENT_USERMSG.Equals(intent.Action) && ScanConstPM.INTENT_EVENT.Equals(intent.Action))
             {
                 // 显示结果
-                Boolean isSuccess = intent.GetBooleanExtra("EXTRA_EVENT_DECODE_RESULT", false);
-                int barcodelen = intent.GetIntExtra("EXTRA_EVENT_DECODE_LENGTH", 0);
-                byte[] barcode = intent.GetByteArrayExtra("EXTRA_EVENT_DECODE_VALUE");
-                int temp = intent.GetIntExtra("EXTRA_EVENT_SYMBOL_TYPE", 0);
+                Boolean isSuccess = intent.GetBooleanExtra(ScanConstPM.EXTRA_EVENT_DECODE_RESULT, false);
+                int barcodelen = intent.GetIntExtra(ScanConstPM.EXTRA_EVENT_DECODE_LENGTH, 0);
+                byte[] barcode = intent.GetByteArrayExtra(ScanConstPM.EXTRA_EVENT_DECODE_VALUE);
+                int temp = intent.GetIntExtra(ScanConstPM.EXTRA_EVENT_SYMBOL_TYPE, 0);
 
                 String barcodeStr = GetString(barcode);
                 var len = barcodeStr.Length;
-                String symName = intent.GetStringExtra("EXTRA_EVENT_SYMBOL_NAME");
+                String symName = intent.GetStringExtra(ScanConstPM.EXTRA_EVENT_SYMBOL_NAME);
                 mActivity.SetScannResult(symName, barcodeStr);
             }
         }

@@ -5,7 +5,7 @@ using Android.Content;
 namespace ZendaLia.Droid
 {
     [BroadcastReceiver(Enabled = true, Exported = true)]
-    [IntentFilter(new string[] { "com.android.server.scannerservice.broadcast" }, Priority = 1000)]
+    [IntentFilter(new string[] { ScanConstSupoin.INTENT_EVENT }, Priority = 1000)]
     public class ScanReceiverSupoin : BroadcastReceiver
     {
         public MainActivity mActivity;
@@ -20,11 +20,11 @@ namespace ZendaLia.Droid
             {
                 string barcode = "";
                 string type = "";
-                if ("com.android.server.scannerservice.broadcast".Equals(intent.Action))
+                if (ScanConstSupoin.INTENT_EVENT.Equals(intent.Action))
                 {
                     // 显示结果
-                    barcode = intent.GetStringExtra("scannerdata");
-                    type = intent.GetStringExtra("codetype");
+                    barcode = intent.GetStringExtra(ScanConstSupoin.EXTRA_EVENT_DECODE_RESULT);
+                    type = intent.GetStringExtra(ScanConstSupoin.EXTRA_EVENT_SYMBOL_NAME);
                 }
 
                 barcode = GetString(barcode);

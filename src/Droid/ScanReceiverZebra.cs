@@ -5,7 +5,7 @@ using Android.Content;
 namespace ZendaLia.Droid
 {
     [BroadcastReceiver(Enabled = true, Exported = true)]
-    [IntentFilter(new string[] { "com.symbol.datawedge.karat" }, Priority = 1000)]
+    [IntentFilter(new string[] { ScanConstZebra.activity_intent_filter_action }, Priority = 1000)]
     public class ScanReceiverZebra : BroadcastReceiver
     {
         public MainActivity mActivity;
@@ -20,10 +20,10 @@ namespace ZendaLia.Droid
             {
                 string barcode = "";
                 string symbology = "";
-                if ("com.symbol.datawedge.karat".Equals(intent.Action))
+                if (ScanConstZebra.activity_intent_filter_action.Equals(intent.Action))
                 {
-                    barcode = intent.GetStringExtra("com.symbol.datawedge.data_string");
-                    symbology = intent.GetStringExtra("com.symbol.datawedge.label_type");                   
+                    barcode = intent.GetStringExtra(ScanConstZebra.datawedge_intent_key_data);
+                    symbology = intent.GetStringExtra(ScanConstZebra.datawedge_intent_key_label_type);                   
                 }
 
                 barcode = GetString(barcode);

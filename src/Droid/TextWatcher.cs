@@ -74,7 +74,7 @@ namespace ZendaLia.Droid
         {
             if (isEnabled)
             {
-                if ((int)Build.VERSION.SdkInt >= 29)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.Q)
                 {
                     save.Background.SetColorFilter(new BlendModeColorFilter(Color.ParseColor("#0079c4"), BlendMode.SrcAtop));
                 }

@@ -132,7 +132,7 @@ namespace ZendaLia.Droid
             string jobName = "Document"; // You can use a generated or predefined job name.
 
             PrintDocumentAdapter printAdapter;
-            if ((int)Build.VERSION.SdkInt >= (int)Android.OS.BuildVersionCodes.Lollipop)
+            if (Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.Lollipop)
                 printAdapter = CreatePrintDocumentAdapter(jobName);
             else
                 printAdapter = CreatePrintDocumentAdapter();
@@ -214,8 +214,8 @@ namespace ZendaLia.Droid
                 DownloadCompleteReceiver rc = new DownloadCompleteReceiver();
                 if (!isReceiverRegistered)
                 {
-                    if ((int)Build.VERSION.SdkInt >= 34)
-                        Android.App.Application.Context.RegisterReceiver(rc, filter, ActivityFlags.GrantWriteUriPermission);
+                    if (Build.VERSION.SdkInt >= BuildVersionCodes.UpsideDownCake)
+                        Android.App.Application.Context.RegisterReceiver(rc, filter, ReceiverFlags.Exported);
                     else
                         Android.App.Application.Context.RegisterReceiver(rc, filter);
 

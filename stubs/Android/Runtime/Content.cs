@@ -59,7 +59,6 @@ namespace Android.Content
         public virtual void UnbindService(IServiceConnection conn) => D.UnbindService(conn);
         public virtual void SendBroadcast(Intent intent) => D.SendBroadcast(intent);
         public virtual Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter) { D.Register(receiver, filter, this); return null; }
-        public virtual Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter, ActivityFlags flags) => RegisterReceiver(receiver, filter);
         public virtual Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter, ReceiverFlags flags) => RegisterReceiver(receiver, filter);
         public virtual void UnregisterReceiver(BroadcastReceiver receiver) => D.Unregister(receiver);
     }
