@@ -45,7 +45,7 @@ namespace ZendaLia.Droid
 
 
             webView = FindViewById<WebView>(Resource.Id.helpWeb);
-            webView.Settings.SetRenderPriority(WebSettings.RenderPriority.High);
+            webView.Settings.SetRenderPriority(Android.Webkit.WebSettings.RenderPriority.High);
             // Use hardware acceleration
             if (Build.VERSION.SdkInt >= BuildVersionCodes.Kitkat)
                 webView.SetLayerType(LayerType.Hardware, null);

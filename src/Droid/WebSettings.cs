@@ -16,17 +16,6 @@ namespace ZendaLia.Droid
     [Activity(Label = "@string/webSettingsTitle", Icon = "@drawable/IconKarat", ConfigurationChanges = (ConfigChanges.Orientation | ConfigChanges.ScreenSize))]
     public class WebSettings : AppCompatActivity
     {
-        // This class hides Android.Webkit.WebSettings in the files of this namespace that use its nested values.
-        public static class RenderPriority
-        {
-            public static global::Android.Webkit.WebSettings.RenderPriority High => global::Android.Webkit.WebSettings.RenderPriority.High;
-        }
-
-        public static class LayoutAlgorithm
-        {
-            public static global::Android.Webkit.WebSettings.LayoutAlgorithm Normal => global::Android.Webkit.WebSettings.LayoutAlgorithm.Normal;
-        }
-
         private DroidUtils dUtils;
         private DroidSymmetric dSymmetric;
         private ListView listView;

@@ -42,11 +42,11 @@ namespace ZendaLia.Droid
             Settings.AllowFileAccessFromFileURLs = false;
             Settings.AllowUniversalAccessFromFileURLs = false;
             Settings.DomStorageEnabled = true;
-            Settings.SetRenderPriority(WebSettings.RenderPriority.High);
+            Settings.SetRenderPriority(Android.Webkit.WebSettings.RenderPriority.High);
             Settings.CacheMode = Android.Webkit.CacheModes.NoCache;
             Settings.LoadWithOverviewMode = true;
             Settings.UseWideViewPort = true;
-            Settings.SetLayoutAlgorithm(WebSettings.LayoutAlgorithm.Normal);
+            Settings.SetLayoutAlgorithm(Android.Webkit.WebSettings.LayoutAlgorithm.Normal);
             Settings.SetSupportMultipleWindows(true);
             Settings.UserAgentString = Settings.UserAgentString.Replace("; wv", "");
 
