@@ -1798,7 +1798,7 @@ namespace ZendaLia
                 {
                     if (xw != null)
                     {
-                        ((IDisposable)xw).Dispose();
+                        xw.Dispose();
                     }
                 }
             }

@@ -988,7 +988,7 @@ namespace ZendaLia.Droid
                                         bool isReachable = false;
                                         for (var ttl = 3; (!isReachable && ttl > 0); ttl--)
                                         {
-                                            isReachable = dUtils.IsServerPingable((ff as FirmConnectionItem).HostAddress, (ff as FirmConnectionItem).HostPort, 1500, out pingErr);
+                                            isReachable = dUtils.IsServerPingable(ff.HostAddress, ff.HostPort, 1500, out pingErr);
                                             isReachable |= pingErr == null;
                                             if (isReachable)
                                             {
@@ -1748,7 +1748,7 @@ namespace ZendaLia.Droid
             ActivityManager.MemoryInfo mi = new ActivityManager.MemoryInfo();
             activityManager.GetMemoryInfo(mi);
 
-            foreach (ActivityManager.RunningTaskInfo task in (IList<ActivityManager.RunningTaskInfo>)activityManager.GetRunningTasks(Int32.MaxValue))
+            foreach (ActivityManager.RunningTaskInfo task in activityManager.GetRunningTasks(Int32.MaxValue))
             {
                 if (string.Equals(activityClass.CanonicalName, task.BaseActivity.ClassName, StringComparison.OrdinalIgnoreCase))
                     return true;

@@ -435,7 +435,7 @@ namespace StandIn
                 if (t == null || t.IsAbstract) return null;
                 bool perContext = name == Context.LayoutInflaterService;
                 var k = t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(Context) }, null);
-                s = (Java.Lang.Object)(k != null ? k.Invoke(new object[] { perContext ? from : (Context)Application ?? from }) : Activator.CreateInstance(t, true));
+                s = (Java.Lang.Object)(k != null ? k.Invoke(new object[] { perContext ? from : Application ?? from }) : Activator.CreateInstance(t, true));
                 if (!perContext) SystemServices[name] = s;
                 return s;
             }

@@ -24,7 +24,7 @@ namespace StandIn
         internal static string AlgorithmOf(X509Certificate2 c) => c.PublicKey.Oid.Value switch { "1.2.840.10045.2.1" => "EC", "1.2.840.10040.4.1" => "DSA", _ => "RSA" };
 
         internal static NetKey Private(X509Certificate2 c) =>
-            new NetKey(AlgorithmOf(c), (AsymmetricAlgorithm)c.GetRSAPrivateKey() ?? (AsymmetricAlgorithm)c.GetECDsaPrivateKey() ?? c.GetDSAPrivateKey(), null, c);
+            new NetKey(AlgorithmOf(c), c.GetRSAPrivateKey() ?? (AsymmetricAlgorithm)c.GetECDsaPrivateKey() ?? c.GetDSAPrivateKey(), null, c);
 
         // The certificate with private key that a TLS client presents for ClientCertRequest.Proceed(key, chain).
         public static X509Certificate2 ClientCertificate(IPrivateKey key, Java.Security.Cert.X509Certificate[] chain)
