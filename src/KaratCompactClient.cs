@@ -288,7 +288,6 @@ namespace ZendaLia
                                 if (xr.MoveToAttribute("userPass"))
                                 {
 									String sAccessLicencePass = xr.Value;
-									String sEncodedPass = "";
                                     if (sAccessLicencePass.IndexOf("crypted:") > -1)
 									{
 										// Drops the first 8 characters, the length of "crypted:".
@@ -301,8 +300,7 @@ namespace ZendaLia
 											// SaveConfiguration always writes "crypted:" followed
 											// by PlatformSymmetric.Crypto, so this Decode reverses
 											// what that writer stored.
-											sEncodedPass = instance.PlatformSymmetric.Decode(sAccessLicencePass);
-											fci.UserPass = sEncodedPass;
+											fci.UserPass = instance.PlatformSymmetric.Decode(sAccessLicencePass);
 										}
 										else
 										{
@@ -439,8 +437,7 @@ namespace ZendaLia
                                         // Same prefix handling as userPass, but an empty remainder
                                         // is still passed to Decode.
                                         sAccessLicencePass = sAccessLicencePass.Remove(0, 8);
-                                        String sEncodedPass = instance.PlatformSymmetric.Decode(sAccessLicencePass);
-                                        karatCrt.Pass = sEncodedPass;
+                                        karatCrt.Pass = instance.PlatformSymmetric.Decode(sAccessLicencePass);
                                     }
                                     else
                                     {
@@ -1233,13 +1230,13 @@ namespace ZendaLia
 			{
 				// Decryption happens before the try, so a failure here throws out of the method
 				// without changing anything.
-				String sEncodedConfig = KaratCrypt.DecryptStringFromBase64(platformSymmetric, xmlConfig, hwid, Encoding.UTF8);
+				String sDecryptedConfig = KaratCrypt.DecryptStringFromBase64(platformSymmetric, xmlConfig, hwid, Encoding.UTF8);
 
 				StringReader sr = null;
 				XmlReader xr = null;
 				try
 				{
-					sr = new StringReader(sEncodedConfig);
+					sr = new StringReader(sDecryptedConfig);
 					xr = XmlReader.Create(sr, new XmlReaderSettings
 					{
 						IgnoreComments = true,
@@ -1424,15 +1421,13 @@ namespace ZendaLia
 							if (xr.MoveToAttribute("userPass"))
 							{
 								String sAccessLicencePass = xr.Value;
-								String sEncodedPass = "";
 								if (sAccessLicencePass.IndexOf("crypted:") > -1)
 								{
 									sAccessLicencePass = sAccessLicencePass.Remove(0, 8);
 									// This path uses the symmetric object passed in as a
 									// parameter, not PlatformSymmetric, and it decodes even an
 									// empty remainder.
-									sEncodedPass = platformSymmetric.Decode(sAccessLicencePass);
-									fci.UserPass = sEncodedPass;
+									fci.UserPass = platformSymmetric.Decode(sAccessLicencePass);
 								}
 								else
 								{

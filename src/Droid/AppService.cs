@@ -608,8 +608,7 @@ namespace ZendaLia.Droid
                 //not again in this half minute
                 repeatAlarmAtTime = SystemClock.ElapsedRealtime() + repeatAlarmPeriod;
 
-                PowerManager.WakeLock wakeLock;
-                wakeLock = ((PowerManager)context.GetSystemService(Context.PowerService)).NewWakeLock(WakeLockFlags.Partial, "");
+                PowerManager.WakeLock wakeLock = ((PowerManager)context.GetSystemService(Context.PowerService)).NewWakeLock(WakeLockFlags.Partial, "");
                 try
                 {
                     wakeLock.Acquire();
@@ -705,8 +704,7 @@ namespace ZendaLia.Droid
                             }
                         }
 
-                        FirmConnectionItem minS = null;
-                        minS = firmsForAlive.Union(firmsForShortAlive).Union(firmsForVeryShortAlive)
+                        FirmConnectionItem minS = firmsForAlive.Union(firmsForShortAlive).Union(firmsForVeryShortAlive)
                             .OrderBy(f => f.AliveTimeFirmPeriod).FirstOrDefault();
 
                         if (minS != null)
@@ -983,7 +981,6 @@ namespace ZendaLia.Droid
                                 {
                                     if (ff != null)
                                     {
-                                        string notUrl = ff.NotificUrl;
                                         Exception pingErr = null;
                                         bool isReachable = false;
                                         for (var ttl = 3; (!isReachable && ttl > 0); ttl--)
@@ -1069,8 +1066,7 @@ namespace ZendaLia.Droid
                     }
                 }
                 dLogger.WriteFile = false;
-                var result = registered.Contains(false) ? false : true;
-                return result;
+                return registered.Contains(false) ? false : true;
                 
             }
             dLogger.WriteMessageTime("Any connection to updateNotificationRegistration.", LogType.ERROR);
@@ -1085,14 +1081,11 @@ namespace ZendaLia.Droid
                 return false;
             }
 
-            string aliveUrl = null;
-
-            aliveUrl = frm.GetAliveUrlString();
+            string aliveUrl = frm.GetAliveUrlString();
 
             dLogger.WriteMessageTime("StillAlive - url is [{0}] for firm [{1}].", LogType.DEBUG, aliveUrl, frm.Description);
 
-            List<FirmConnectionItem> firmsForAliveRequest = null;
-            firmsForAliveRequest = localCollectionConnections.Where(fi =>
+            List<FirmConnectionItem> firmsForAliveRequest = localCollectionConnections.Where(fi =>
                 string.Equals(fi.GetAliveUrlString(), aliveUrl,
                     StringComparison.OrdinalIgnoreCase)).Distinct().ToList();
             if (firmsForAliveRequest == null || !firmsForAliveRequest.Any())
@@ -1103,7 +1096,6 @@ namespace ZendaLia.Droid
             var alrItemsTemp = new List<AliveRequestItem>();
             try
             {
-                AliveRequestHeader headerAR = null;
                 List<AliveRequestItemFirm> alrItemFirmList = new List<AliveRequestItemFirm>();
 
                 string hashToken = string.IsNullOrEmpty(Tokenmsg) ? "" : EncryptionExtensions.ToHex(Encoding.UTF8.GetBytes(Tokenmsg));
@@ -1116,8 +1108,7 @@ namespace ZendaLia.Droid
                     Platform = "Android",
                     NotificationServersCount = KaratCompactClient.Instance.FirmConnectionsList != null && KaratCompactClient.Instance.FirmConnectionsList.Any(f => f.DoNotify == true) ? KaratCompactClient.Instance.FirmConnectionsList.Where(f => f.DoNotify == true).Count() : 0
                 };
-                headerAR = arHead;
-                alrItemsTemp.Add(headerAR);
+                alrItemsTemp.Add(arHead);
 
                 if (firmsForAliveRequest != null && firmsForAliveRequest.Any())
                 {
@@ -1210,20 +1201,17 @@ namespace ZendaLia.Droid
                     return false;
                 }
 
-                string alrUrl = aliveUrl;
                 var jsonAliveRequest = JsonConvert.SerializeObject(alrItemsTemp);
                 dLogger.WriteMessageTime("ALIVE:Firm [{0}] request is [{1}]", LogType.DEBUG, frm.Description, jsonAliveRequest);
 
                 var resp = "";
                 if (frm.IsHttps)
                 {
-                    var httpsResp = await GetResponseFromHttps(alrUrl, jsonAliveRequest, dLogger, true);
-                    resp = httpsResp;
+                    resp = await GetResponseFromHttps(aliveUrl, jsonAliveRequest, dLogger, true);
                 }
                 else
                 {
-                    var httpResp = await GetResponseFromHttp(alrUrl, jsonAliveRequest, dLogger, true);
-                    resp = httpResp;
+                    resp = await GetResponseFromHttp(aliveUrl, jsonAliveRequest, dLogger, true);
                 }
                 if (string.IsNullOrEmpty(resp))
                 {
@@ -1264,8 +1252,7 @@ namespace ZendaLia.Droid
                 return false;
             }
 
-            string notUrl = null;
-            notUrl = frm.NotificUrl;
+            string notUrl = frm.NotificUrl;
 
             if (localCollectionConnections == null)
             {
@@ -1355,20 +1342,17 @@ namespace ZendaLia.Droid
                     }
                 }
 
-                string url = notUrl;
                 var jsonNotRequest = JsonConvert.SerializeObject(notrItemsForAll, Formatting.Indented, new JsonSerializerSettings());
                 dLogger.WriteMessageTime("Notification - request body length = [{0}]", LogType.DEBUG, jsonNotRequest.Length);
 
                 var resp = "";
                 if (frm.IsHttps)
                 {
-                    var httpsResp = await GetResponseFromHttps(url, jsonNotRequest, dLogger, false);
-                    resp = httpsResp;
+                    resp = await GetResponseFromHttps(notUrl, jsonNotRequest, dLogger, false);
                 }
                 else
                 {
-                    var httpResp = await GetResponseFromHttp(url, jsonNotRequest, dLogger, false);
-                    resp = httpResp;
+                    resp = await GetResponseFromHttp(notUrl, jsonNotRequest, dLogger, false);
                 }
                 if (string.IsNullOrEmpty(resp))
                 {

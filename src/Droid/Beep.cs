@@ -19,8 +19,6 @@ namespace ZendaLia.Droid
         {
             _player = player;
 
-            var x = GetType().Assembly.GetManifestResourceNames();
-
             // The name must match the embedded resource path exactly. Otherwise the stream is null
             // and Load receives null.
             var resourceStream = GetType().Assembly.GetManifestResourceStream("ZendaLia.Droid.Resources.raw.beep.mp3");

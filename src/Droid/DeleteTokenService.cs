@@ -92,10 +92,8 @@ namespace ZendaLia.Droid
         }
         private string getTokenFromPrefs()
         {
-            string currentToken = null;
             ISharedPreferences prefs = PreferenceManager.GetDefaultSharedPreferences(this);
-            currentToken  = prefs.GetString("registration_id", null);
-            return currentToken;
+            return prefs.GetString("registration_id", null);
         }
         
     }

@@ -361,8 +361,6 @@ namespace ZendaLia.Droid
 
 			var myTask = System.Threading.Tasks.Task.Factory.StartNew<string>(() =>
 			{
-				string json = "";
-
 				HttpsURLConnection connection = null;
 
 				BufferedWriter writer = null;
@@ -399,9 +397,7 @@ namespace ZendaLia.Droid
 						sb.Append(line);
 					}
 
-					json = sb.ToString();
-
-					return json;
+					return sb.ToString();
 				}
 				catch (MalformedURLException ex)
 				{
@@ -483,8 +479,6 @@ namespace ZendaLia.Droid
 
 			var myTask = System.Threading.Tasks.Task.Factory.StartNew<string>(() =>
 			{
-				string json = "";
-
 				HttpURLConnection connection = null;
 
 				BufferedWriter writer = null;
@@ -521,9 +515,7 @@ namespace ZendaLia.Droid
 						sb.Append(line);
 					}
 
-					json = sb.ToString();
-
-					return json;
+					return sb.ToString();
 				}
 				catch (MalformedURLException ex)
 				{
@@ -605,8 +597,6 @@ namespace ZendaLia.Droid
 
 			var myTask = System.Threading.Tasks.Task.Factory.StartNew<string>(() =>
 			{
-				string json = "";
-
 				BufferedReader br = null;
 
 				try
@@ -619,9 +609,7 @@ namespace ZendaLia.Droid
 						sb.Append(line);
 					}
 
-					json = sb.ToString();
-
-					return json;
+					return sb.ToString();
 				}
 				catch (MalformedURLException ex)
 				{
@@ -677,8 +665,6 @@ namespace ZendaLia.Droid
 
 		public async Task<string> GetResponseFromHttpAsync(string sUrl, string jsonNotRequest, DroidLogger dLogger, int connectTime = 10000, int readTime = 20000)
 		{
-			string json = "";
-
 			StrictMode.SetThreadPolicy(new StrictMode.ThreadPolicy.Builder().PermitAll().Build());
 
 			HttpURLConnection connection = null;
@@ -715,9 +701,7 @@ namespace ZendaLia.Droid
 					sb.Append(line);
 				}
 
-				json = sb.ToString();
-
-				return json;
+				return sb.ToString();
 			}
 			catch (MalformedURLException ex)
 			{
@@ -775,8 +759,6 @@ namespace ZendaLia.Droid
 
 		public async Task<string> GetResponseFromHttpsAsync(string sUrl, string jsonNotRequest, DroidLogger dLogger, bool ignoreSSlError = true, int connectTime = 10000, int readTime = 20000)
 		{
-			string json = "";
-
 			StrictMode.SetThreadPolicy(new StrictMode.ThreadPolicy.Builder().PermitAll().Build());
 
 			HttpsURLConnection connection = null;
@@ -815,9 +797,7 @@ namespace ZendaLia.Droid
 					sb.Append(line);
 				}
 
-				json = sb.ToString();
-
-				return json;
+				return sb.ToString();
 			}
 			catch (MalformedURLException ex)
 			{
@@ -1277,7 +1257,7 @@ namespace ZendaLia.Droid
 
         public string GetSavedFcmToken()
 		{
-			System.Threading.Thread myTask = new System.Threading.Thread(() =>
+			System.Threading.Thread tokenThread = new System.Threading.Thread(() =>
 			{
 				try
 				{
@@ -1297,7 +1277,7 @@ namespace ZendaLia.Droid
 
 			WaitHandle = new ManualResetEvent(false);
 
-			myTask.Start();
+			tokenThread.Start();
 
 			WaitHandle.WaitOne();
 

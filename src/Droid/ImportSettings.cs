@@ -282,14 +282,11 @@ namespace ZendaLia.Droid
 
         private void readStorageFile(Android.Net.Uri fileUri)
         {
-            byte[] bytes;
             using (var stream = this.ContentResolver.OpenInputStream(fileUri))
             using (var memoryStream = new MemoryStream())
             {
                 stream.CopyTo(memoryStream);
-                bytes = memoryStream.ToArray();
-
-                this.xCertObject = bytes;
+                this.xCertObject = memoryStream.ToArray();
                 byte[] arr = System.Security.Cryptography.MD5.Create().ComputeHash(this.xCertObject);
                 System.Text.StringBuilder sBuilder = new System.Text.StringBuilder();
                 for (int i = 0; i < arr.Length; i++)

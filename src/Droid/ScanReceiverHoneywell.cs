@@ -33,9 +33,7 @@ namespace ZendaLia.Droid
 
         private static string GetString(string sourceStr)
         {
-            string strResult;
-            strResult = (sourceStr ?? "").Replace('\x1d', '~').Replace('|', '~');
-            return strResult;
+            return (sourceStr ?? "").Replace('\x1d', '~').Replace('|', '~');
         }
 
     }

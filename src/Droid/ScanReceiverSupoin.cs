@@ -35,9 +35,7 @@ namespace ZendaLia.Droid
 
         static private string GetString(string sourceStr)
         {
-            string strResult;
-            strResult = (sourceStr ?? "").Replace('\x1d', '~').Replace('|', '~');
-            return strResult;
+            return (sourceStr ?? "").Replace('\x1d', '~').Replace('|', '~');
         }
     }
 }

@@ -256,16 +256,13 @@ namespace ZendaLia.Droid
         public int convertDpToPixel (float dp)
         {
             float scale = Resources.DisplayMetrics.Density;
-            var pixels = (int)(dp * scale);
-            return pixels;
+            return (int)(dp * scale);
         }
 
         public int convertPixelDP (float px)
         {
             var displayMetrics = Resources.DisplayMetrics;
-            var dp = (int)(px / ((int)displayMetrics.DensityDpi / 160f));
-
-            return dp;
+            return (int)(px / ((int)displayMetrics.DensityDpi / 160f));
         }
 
         void Fab_Click (object sender, EventArgs e)
