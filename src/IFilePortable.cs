@@ -15,7 +15,7 @@ namespace ZendaLia
         bool TryMove(string from, string to, bool deleteExistingTo);
         bool Exists(string path);
         bool FolderExists(string folderPath);
-        string PathCombine(string items0, string items1);
+        string PathCombine(string path1, string path2);
         void EnsureFolderExists(string folderPath);
         IEnumerable<string> GetFilesIn(string folderPath);
         void DeleteFile(string path);

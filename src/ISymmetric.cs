@@ -11,7 +11,7 @@ namespace ZendaLia
         Data Decrypt(Data encryptedData, Data key);
         Data RandomKey();
         string Crypto(string text);
-        string Decode(string cmd);
+        string Decode(string base64);
     }
     }
 }

@@ -128,9 +128,9 @@ namespace ZendaLia
 			return String.IsNullOrEmpty(text) ? "" : Encrypt(new Data(text), new Data(AppKey)).Base64;
 		}
 
-		public string Decode(string cmd)
+		public string Decode(string base64)
 		{
-			return String.IsNullOrEmpty(cmd) ? "" : Decrypt(new Data { Base64 = cmd }, new Data(AppKey)).Text;
+			return String.IsNullOrEmpty(base64) ? "" : Decrypt(new Data { Base64 = base64 }, new Data(AppKey)).Text;
 		}
 
 		Data Transform(Data input, Data key, bool encrypt)

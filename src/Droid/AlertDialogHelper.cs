@@ -47,7 +47,7 @@ namespace ZendaLia.Droid
         string negativeButtonCaption;
         Action positive;
         Action negative;
-        string udontShowAgainKey;
+        string dontShowAgainKey;
 
         MessageBoxResult dialogResult;
 
@@ -60,7 +60,7 @@ namespace ZendaLia.Droid
             this.negativeButtonCaption = negativeButton;
             this.negative = negativeA;
             this.positive = positiveA;
-            this.udontShowAgainKey = useDontShowAgainKey;
+            this.dontShowAgainKey = useDontShowAgainKey;
         }
 
         /// <summary>
@@ -81,14 +81,14 @@ namespace ZendaLia.Droid
             AppCompatCheckBox dontShowAgain = new AppCompatCheckBox(context);
             // The checkbox exists in every case, but it is only labelled, wired up and shown when
             // a key is supplied.
-            if (!String.IsNullOrEmpty(udontShowAgainKey))
+            if (!String.IsNullOrEmpty(dontShowAgainKey))
             {
                 dontShowAgain.Text = context.Resources.GetText(Resource.String.doNotAskAgain);
                 dontShowAgain.CheckedChange += (object sender, CompoundButton.CheckedChangeEventArgs e) =>
                 {
                     // The state is stored under the caller's key in the "ProtectedApps"
                     // preferences as each toggle happens.
-                    editor.PutBoolean(udontShowAgainKey, e.IsChecked);
+                    editor.PutBoolean(dontShowAgainKey, e.IsChecked);
                     editor.Apply();
                 };
             }
@@ -98,7 +98,7 @@ namespace ZendaLia.Droid
             bldr.SetIcon(Android.Resource.Drawable.IcDialogAlert);
             bldr.SetTitle(title);
             bldr.SetMessage(message);
-            if (!String.IsNullOrEmpty(udontShowAgainKey))
+            if (!String.IsNullOrEmpty(dontShowAgainKey))
             {
                 bldr.SetView(dontShowAgain);
 

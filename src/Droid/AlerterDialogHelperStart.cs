@@ -50,7 +50,7 @@ namespace ZendaLia.Droid
         string negativeButtonCaption;
         Action positive;
         Action negative;
-        string udontShowAgainKey;
+        string dontShowAgainKey;
 
         MessageBoxResult dialogResult;
 
@@ -63,7 +63,7 @@ namespace ZendaLia.Droid
             this.negativeButtonCaption = negativeButton;
             this.negative = negativeA;
             this.positive = positiveA;
-            this.udontShowAgainKey = useDontShowAgainKey;
+            this.dontShowAgainKey = useDontShowAgainKey;
         }
 
         /// <summary>
@@ -83,14 +83,14 @@ namespace ZendaLia.Droid
             ISharedPreferencesEditor editor = prefs.Edit();
             AppCompatCheckBox dontShowAgain = new AppCompatCheckBox(context);
             // With a null or empty key the checkbox is created but never shown or wired up.
-            if (!String.IsNullOrEmpty(udontShowAgainKey))
+            if (!String.IsNullOrEmpty(dontShowAgainKey))
             {
                 dontShowAgain.Text = context.Resources.GetText(Resource.String.doNotAskAgain);
                 dontShowAgain.CheckedChange += (object sender, CompoundButton.CheckedChangeEventArgs e) =>
                 {
                     // Each toggle writes straight away, so unchecking again clears the stored
                     // choice. The editor is shared by every toggle of this dialog.
-                    editor.PutBoolean(udontShowAgainKey, e.IsChecked);
+                    editor.PutBoolean(dontShowAgainKey, e.IsChecked);
                     editor.Apply();
                 };
             }
@@ -116,7 +116,7 @@ namespace ZendaLia.Droid
             bldr.SetView(customView);
             
             
-            if (!String.IsNullOrEmpty(udontShowAgainKey))
+            if (!String.IsNullOrEmpty(dontShowAgainKey))
             {
                 // The checkbox goes below the help texts.
                 ((ViewGroup)customView.FindViewById(Resource.Id.helpButton).Parent).AddView(dontShowAgain);

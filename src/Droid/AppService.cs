@@ -520,7 +520,7 @@ namespace ZendaLia.Droid
 
         private void processMessageFromActivity(string msgFromActivity)
         {
-            string isActivityStopped = "";
+            string windowState = "";
             //event from MainActivity
             dLogger.WriteMessageTime("Responce from MainActivity to Service, length [{0}]", LogType.DEBUG, msgFromActivity.Length);
             var msgPart = msgFromActivity.Split(';');
@@ -577,7 +577,7 @@ namespace ZendaLia.Droid
                                     windowstate = msgPart[0]
                                 };
                                 //to send additional information
-                                isActivityStopped = tmpAR.windowstate;
+                                windowState = tmpAR.windowstate;
                                 tmpRequest.AliveRequest = tmpAR;
                                 tmpRequest.NotificationRequest = tmpNR;
                                 //update dictionary with information about last connection on screen
@@ -596,7 +596,7 @@ namespace ZendaLia.Droid
                     }
                 }
             }
-            resetInternalTimer(isActivityStopped);
+            resetInternalTimer(windowState);
         }
 
         public static async void Alarm_Elapsed(Context context)
@@ -769,7 +769,7 @@ namespace ZendaLia.Droid
             }
         }
 
-        private void resetInternalTimer(string isActivityStopped)
+        private void resetInternalTimer(string windowState)
         {
             bool isScreenOFF = dUtils.IsScreenOFF();
             if (triggerAtTime == 0)
@@ -788,7 +788,7 @@ namespace ZendaLia.Droid
                         {
                             internalTimerPeriod = 5000;
                         }
-                        else if (isActivityStopped == ActivityState.Destroyed.ToString() || isActivityStopped == ActivityState.Paused.ToString() || isActivityStopped == ActivityState.Stopped.ToString())
+                        else if (windowState == ActivityState.Destroyed.ToString() || windowState == ActivityState.Paused.ToString() || windowState == ActivityState.Stopped.ToString())
                         {
                             internalTimerPeriod = 120000;
                         }

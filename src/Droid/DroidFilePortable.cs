@@ -104,7 +104,7 @@ namespace ZendaLia.Droid
 
         public bool FolderExists(string folderPath) => Directory.Exists(folderPath);
 
-        public string PathCombine(string items0, string items1) => Path.Combine(items0, items1);
+        public string PathCombine(string path1, string path2) => Path.Combine(path1, path2);
 
         public void EnsureFolderExists(string folderPath) => Directory.CreateDirectory(folderPath);
 

@@ -26,7 +26,7 @@ namespace ZendaLia.Droid
                 Boolean isSuccess = intent.GetBooleanExtra(ScanConstPM.EXTRA_EVENT_DECODE_RESULT, false);
                 int barcodelen = intent.GetIntExtra(ScanConstPM.EXTRA_EVENT_DECODE_LENGTH, 0);
                 byte[] barcode = intent.GetByteArrayExtra(ScanConstPM.EXTRA_EVENT_DECODE_VALUE);
-                int temp = intent.GetIntExtra(ScanConstPM.EXTRA_EVENT_SYMBOL_TYPE, 0);
+                int symbolType = intent.GetIntExtra(ScanConstPM.EXTRA_EVENT_SYMBOL_TYPE, 0);
 
                 String barcodeStr = GetString(barcode);
                 var len = barcodeStr.Length;

@@ -33,8 +33,8 @@ namespace ZendaLia.Droid
         {
             if (pwd1 == null)
                 return;
-            string str1 = this.pwd1.Text;
-            string str2 = this.pwd2.Text;
+            string pwd1Text = this.pwd1.Text;
+            string pwd2Text = this.pwd2.Text;
             if (parent != "userPasswordInvalid" && KaratCompactClient.Instance.UserPinLengthServer > 0)
                 if (pwd1.Text.Length < KaratCompactClient.Instance.UserPinLengthServer)
                 {
@@ -43,7 +43,7 @@ namespace ZendaLia.Droid
                     this.setButtonsEnabled(false);
                     return;
                 }
-            if (str1.Equals(str2))
+            if (pwd1Text.Equals(pwd2Text))
             {
                 if (parent != "userPasswordInvalid")
                 {

@@ -355,7 +355,7 @@ namespace ZendaLia.Droid
                     }
 
                     string testUrl = "";
-                    MyLoadTask task2 = new MyLoadTask (this, Resources.GetText (Resource.String.progress_loading), async () => {
+                    MyLoadTask loadTask = new MyLoadTask (this, Resources.GetText (Resource.String.progress_loading), async () => {
                         Task<string> httpsTask = Task.Factory.StartNew (() => {
                             Exception exDummy = null;
                             bool connected = false;
@@ -493,7 +493,7 @@ namespace ZendaLia.Droid
                         }
                     }, new ManualResetEvent (false));
                 
-                task2.Execute();
+                loadTask.Execute();
                 }
             }
         }

@@ -261,7 +261,7 @@ namespace ZendaLia.Tests
 			public void WriteFile(string path, Action<Stream> writeMethod) => throw new NotSupportedException();
 			public bool TryMove(string from, string to, bool deleteExistingTo) => throw new NotSupportedException();
 			public bool FolderExists(string folderPath) => throw new NotSupportedException();
-			public string PathCombine(string items0, string items1) => throw new NotSupportedException();
+			public string PathCombine(string path1, string path2) => throw new NotSupportedException();
 			public void EnsureFolderExists(string folderPath) => throw new NotSupportedException();
 			public IEnumerable<string> GetFilesIn(string folderPath) => throw new NotSupportedException();
 			public void DeleteFolder(string folderPath, bool recursive) => throw new NotSupportedException();
