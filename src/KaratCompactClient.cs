@@ -2424,7 +2424,7 @@ namespace ZendaLia
 
         List<FirmConnectionItem> firmConnectionsList = new List<FirmConnectionItem>();
         /// <summary>
-        /// Starting value for AliveTimerPeriod. None of the shown files read or write it.
+        /// Starting value for AliveTimerPeriod.
         /// </summary>
         Int32 aliveTimerPeriod = 60;
 

@@ -4,10 +4,6 @@ namespace ZendaLia.Utils
 {
     public interface IBth
     {
-        /// <summary>
-        /// The meaning of sleepTime and readAsCharArray depends on the implementation, which is not
-        /// shown.
-        /// </summary>
         void Start(string name, int sleepTime, bool readAsCharArray);
 
         void Cancel();
