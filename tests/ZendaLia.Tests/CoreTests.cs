@@ -9,7 +9,7 @@ using Xunit;
 
 namespace ZendaLia.Tests
 {
-	// The core jobs through KaratCompactClient (a process-wide singleton) on real files in a temp folder.
+	// The core calls through KaratCompactClient (a process-wide singleton) on real files in a temp folder.
 	[Collection("KaratCompactClient")]
 	public class CoreTests : IDisposable
 	{

@@ -12,7 +12,7 @@ using Xunit;
 namespace ZendaLia.Tests
 {
 	// The background service (AppService) and the notifications, on the console phone against the server stand-in.
-	public class ServiceJobTests
+	public class ServiceTests
 	{
 		// One connection "Main" to the server; extra connection rows may follow.
 		static DeviceHarness Boot(ServerHarness srv, string appId = "", string more = "")

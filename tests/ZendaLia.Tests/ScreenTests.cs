@@ -1,4 +1,4 @@
-// The screen jobs (start, login, connection lists, detail, settings, PIN, import, help) run on the device against the
+// The screens (start, login, connection lists, detail, settings, PIN, import, help) run on the device against the
 // server stand-in, as a user runs them.
 using System;
 using System.IO;
@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ZendaLia.Tests
 {
-    public class ScreenJobTests
+    public class ScreenTests
     {
         static string Config(DeviceHarness phone) => File.ReadAllText(Path.Combine(phone.DataDir, "files", "ZendaLiaConfig.xml"));
 

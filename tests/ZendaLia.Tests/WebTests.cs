@@ -10,8 +10,8 @@ using Xunit;
 
 namespace ZendaLia.Tests
 {
-	// The jobs of a connection's web page, on the console phone against the server stand-in.
-	public sealed class WebJobTests : IDisposable
+	// A connection's web page, on the console phone against the server stand-in.
+	public sealed class WebTests : IDisposable
 	{
 		readonly string dir = Path.Combine(Path.GetTempPath(), "zendalia-web-" + Guid.NewGuid().ToString("N"));
 		DeviceHarness phone;

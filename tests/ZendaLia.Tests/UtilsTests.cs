@@ -42,10 +42,10 @@ namespace ZendaLia.Tests
 		}
 	}
 
-	public class UtilsJobTests : IClassFixture<UtilsPhone>
+	public class UtilsTests : IClassFixture<UtilsPhone>
 	{
 		readonly UtilsPhone phone;
-		public UtilsJobTests(UtilsPhone phone) { this.phone = phone; }
+		public UtilsTests(UtilsPhone phone) { this.phone = phone; }
 
 		static int ClosedPort()
 		{
