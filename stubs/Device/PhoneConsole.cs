@@ -259,7 +259,7 @@ namespace StandIn
         }
 
         static Keycode KeyOf(char c) => c >= '0' && c <= '9' ? (Keycode)(7 + c - '0') : char.IsAsciiLetter(c) ? (Keycode)(29 + char.ToLowerInvariant(c) - 'a')
-            : c == ' ' ? (Keycode)62 : c == '.' ? (Keycode)56 : c == ',' ? (Keycode)55 : c == '-' ? (Keycode)69 : (Keycode)0;
+            : c == ' ' ? (Keycode)62 : c == '.' ? (Keycode)56 : c == ',' ? (Keycode)55 : c == '-' ? (Keycode)69 : Keycode.Unknown;
 
         // k=v (a string), k:int=1, k:long=1, k:bool=true, k:bytes=text
         static void Extra(Intent i, string kv)

@@ -100,7 +100,7 @@ namespace Android.Hardware.Biometrics
                     return true;
                 case "cancel":
                     if (!Close()) return false;
-                    if (negativeListener != null) negativeExecutor.Execute(new Java.Lang.Runnable(() => negativeListener.OnClick(null, -2)));
+                    if (negativeListener != null) negativeExecutor.Execute(new Java.Lang.Runnable(() => negativeListener.OnClick(null, (int)DialogButtonType.Negative)));
                     else Error(BiometricErrorCode.UserCanceled, "Authentication canceled by user");
                     return true;
             }

@@ -73,7 +73,7 @@ namespace StandIn
             return byName.TryGetValue(kind + "/" + name, out var v) ? v : 0;
         }
 
-        public static string IdName(int id) => id == 0 || id == -1 ? null : Name(id).Name ?? "0x" + id.ToString("x");
+        public static string IdName(int id) => id == 0 || id == Android.Views.View.NoId ? null : Name(id).Name ?? "0x" + id.ToString("x");
 
         public static string Text(int id)
         {
