@@ -641,7 +641,7 @@ namespace ZendaLia.Droid
                 if (repeatTimer == null) return;
                 if (KaratCompactClient.Instance.RepeatRegistrationFirms == null || KaratCompactClient.Instance.RepeatRegistrationFirms.Count == 0)
                 {
-                    repeatTimer.Change(-1, -1);
+                    repeatTimer.Change(Timeout.Infinite, Timeout.Infinite);
                     repeatTimer.Dispose();
                     repeatTimer = null;
                     return;
@@ -658,7 +658,7 @@ namespace ZendaLia.Droid
                     {
                         if (repeatTimer != null)
                         {
-                            repeatTimer.Change(-1, -1);
+                            repeatTimer.Change(Timeout.Infinite, Timeout.Infinite);
                             repeatTimer.Dispose();
                             repeatTimer = null;
                         }

@@ -123,7 +123,7 @@ namespace ZendaLia.Droid
             if (item.ItemId == global::Android.Resource.Id.Home) //ID out back button
             {
                 InputMethodManager manager = (InputMethodManager)GetSystemService(Context.InputMethodService);
-                manager.HideSoftInputFromWindow(pwd1.WindowToken, 0);
+                manager.HideSoftInputFromWindow(pwd1.WindowToken, HideSoftInputFlags.None);
                 switch (ParentActivity)
                 {
                     case "SplashActivity":
@@ -156,7 +156,7 @@ namespace ZendaLia.Droid
         private void SPin_Click(object sender, EventArgs e)
         {
             InputMethodManager manager = (InputMethodManager)GetSystemService(Context.InputMethodService);
-            manager.HideSoftInputFromWindow(pwd1.WindowToken, 0);
+            manager.HideSoftInputFromWindow(pwd1.WindowToken, HideSoftInputFlags.None);
 
             switch (ParentActivity)
             {

@@ -40,7 +40,7 @@ namespace ZendaLia.Droid
         DroidLogger dLoger;
         DroidSymmetric dSymmetric;
 
-        static Android.Content.Res.Orientation prevOrient = 0;
+        static Android.Content.Res.Orientation prevOrient = Android.Content.Res.Orientation.Undefined;
         int lvWidth;
         bool connected;
         public static bool FromUserList = false;

@@ -74,7 +74,7 @@ namespace ZendaLia.Droid
             PostfixWaitingTimer = new System.Threading.Timer((o) =>
             {
                 BarCodeTimer_Elapsed();
-            }, null, scanner.TimeoutCode > 0 ? scanner.TimeoutCode : 2000, -1);
+            }, null, scanner.TimeoutCode > 0 ? scanner.TimeoutCode : 2000, System.Threading.Timeout.Infinite);
             CurrentCodeIndex = -1;
             CurrentPostfixIndex = -1;
         }
@@ -97,7 +97,7 @@ namespace ZendaLia.Droid
                     }
                     if (PostfixWaitingTimer != null)
                     {
-                        PostfixWaitingTimer.Change(-1, -1);
+                        PostfixWaitingTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
                         PostfixWaitingTimer.Dispose();
                         PostfixWaitingTimer = null;
                     }
